@@ -1,0 +1,46 @@
+using Newtonsoft.Json;
+using System;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+
+namespace Get.Front.Plugins.SousChef.Api
+{
+  public class ApiClient : IDisposable
+  {
+    private static HttpClient _httpClient;
+
+    public ApiClient()
+    {
+      // The constructor replaces the shared static client, so Request fails with a null client
+      // until one ApiClient has been created.
+      _httpClient = new HttpClient((HttpMessageHandler) new HttpClientHandler());
+    }
+
+    public static HttpResponseMessage Request(Uri uriWithQuerry, string method, object parameters = null)
+    {
+      // These process-wide ServicePointManager settings are applied on every request and affect
+      // all HTTP traffic in the process.
+      ServicePointManager.Expect100Continue = true;
+      ServicePointManager.SecurityProtocol = SecurityProtocolType.SystemDefault;
+      StringContent stringContent = (StringContent) null;
+      // A null parameter serializes to the text "null", so a body is always created.
+      string str = JsonConvert.SerializeObject(parameters);
+      if (str != null)
+        stringContent = new StringContent(str, Encoding.UTF8, "application/json");
+      // Any method other than "POST" is sent as GET.
+      if (!(method == "POST"))
+        return _httpClient.GetAsync(uriWithQuerry).Result;
+      
+      return _httpClient.PostAsync(uriWithQuerry.OriginalString, (HttpContent) stringContent).Result;
+    }
+
+    public void Dispose()
+    {
+      HttpClient httpClient = _httpClient;
+      if (httpClient == null)
+        return;
+      httpClient.Dispose();
+    }
+  }
+}
