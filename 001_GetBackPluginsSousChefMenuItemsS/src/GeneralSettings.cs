@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using Resto.Common;
 using Resto.Framework.UI.Common;
 using System;
+using System.Configuration;
 using System.Windows.Forms;
 
 namespace Get.Back.Plugins.SousChef.MenuItems.SousChefSettings
@@ -20,5 +21,10 @@ namespace Get.Back.Plugins.SousChef.MenuItems.SousChefSettings
 
         [JsonProperty("StatusesSettingsName")]
         public static string StatusesSettingsName { get; set; } = StatusesSettingsTabPage.SettingName;
+
+        /// <summary>
+        /// Base URL of the settings storage server, from the host's appSettings "StorageUrl".
+        /// </summary>
+        public static string StorageUrl { get; set; } = ConfigurationManager.AppSettings["StorageUrl"] ?? "https://plugin-storage.example/api/data/";
     }
 }

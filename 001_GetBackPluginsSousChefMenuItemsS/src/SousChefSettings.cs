@@ -22,7 +22,7 @@ namespace Get.Back.Plugins.SousChef.MenuItems.SousChefSettings
         {
             try
             {
-                var uri = $"https://plugin-storage.example/api/data/?org={GeneralSettings.CompanyId}&data_type={settingName}";
+                var uri = $"{GeneralSettings.StorageUrl}?org={GeneralSettings.CompanyId}&data_type={settingName}";
                 string method = "GET";
 
                 var response = ApiRequest(new Uri(uri), method);
@@ -53,7 +53,7 @@ namespace Get.Back.Plugins.SousChef.MenuItems.SousChefSettings
             try
             {
                 var colorSettings = JsonConvert.SerializeObject(objectSettings);
-                var uri = "https://plugin-storage.example/api/data/";
+                var uri = GeneralSettings.StorageUrl;
                 var method = "POST";
 
                 var parameters = new Dictionary<string, object>

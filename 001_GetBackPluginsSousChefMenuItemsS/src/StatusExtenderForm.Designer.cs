@@ -433,7 +433,6 @@ namespace Get.Back.Plugins.SousChef.MenuItems.SousChefSettings
                 }
 
 
-                _savedState = false;
                 _currStatus = null;
 
                 StatusesTreeView.SelectedNode.Remove();
@@ -443,6 +442,7 @@ namespace Get.Back.Plugins.SousChef.MenuItems.SousChefSettings
                 this.StatusNameBox.Text = StatusesTreeView.SelectedNode.Text;
 
                 LockControl();
+                _savedState = false;
             }
             catch(Exception ex)
             {
