@@ -37,14 +37,15 @@ namespace Get.Front.Plugins.SousChef.Api
         }
 
         /// <summary>
-        /// Handles every order change but acts only on Closed or Deleted, removing the order from
-        /// the display cache.
+        /// Handles every order change but acts only on Closed or Deleted, removing the order's
+        /// kitchen orders from the display cache.
         /// </summary>
         private void OrderClosed(EntityChangedEventArgs<IOrder> obj)
         {
             if (obj.Entity.Status != OrderStatus.Closed && obj.Entity.Status != OrderStatus.Deleted)
                 return;
-            WServer.Delete(obj.Entity.Id);
+            foreach (var kitchenOrder in PluginContext.Operations.GetKitchenOrders().Where(k => k.BaseOrderId == obj.Entity.Id))
+                WServer.Delete(kitchenOrder.Id);
         }
 
         private void OnCafeSessionClosing((IReceiptPrinter priner, Resto.Front.Api.UI.IViewManager viewManager) obj)

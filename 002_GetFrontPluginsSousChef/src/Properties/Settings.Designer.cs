@@ -84,5 +84,17 @@ namespace Get.Front.Plugins.SousChef.Properties {
                 this["pathToSousChefExe"] = value;
             }
         }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://plugin-storage.example/api/data/")]
+        public string storageUrl {
+            get {
+                return ((string)(this["storageUrl"]));
+            }
+            set {
+                this["storageUrl"] = value;
+            }
+        }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Get.Back.Plugins.SousChef.MenuItems.SousChefSettings.Models;
 using Get.Front.Plugins.SousChef.Services;
 using Newtonsoft.Json;
 

@@ -103,7 +103,7 @@ namespace Get.Front.Plugins.SousChef.Transport
         public Guid Id { get; set; }
         public string Name { get; set; }
         public string Image { get; set; }
-        public Services.ColorRecord ColorsSettings { get; set; }
+        public Get.Back.Plugins.SousChef.MenuItems.SousChefSettings.Models.ColorRecord ColorsSettings { get; set; }
     }
 
     /// <summary>

@@ -139,7 +139,7 @@ namespace Get.Front.Plugins.SousChef.Transport
                             {
                                 try
                                 {
-                                    iiko.SuChiefObserver.SplitOrderCookingItems(lst, order);
+                                    Api.SuChiefObserver.SplitOrderCookingItems(lst, order);
                                     PluginContext.Log.Info($"[LegacyService] SplitEditsession for order #{order.Number}({order.Id}) successfully submited!");
                                 }
                                 catch (EntityAlreadyInUseException)
@@ -191,9 +191,9 @@ namespace Get.Front.Plugins.SousChef.Transport
                     {
                         try
                         {
-                            // A retry uses forceSave: true, unlike the first attempt from the
+                            // A retry uses isReSplit: true, unlike the first attempt from the
                             // timer.
-                            iiko.SuChiefObserver.SplitOrderCookingItems(failedOrder.Value, order, forceSave: true);
+                            Api.SuChiefObserver.SplitOrderCookingItems(failedOrder.Value, order, isReSplit: true);
                         }
                         catch (EntityAlreadyInUseException)
                         {

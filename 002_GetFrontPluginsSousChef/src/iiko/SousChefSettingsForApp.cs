@@ -14,7 +14,7 @@ namespace Get.Front.Plugins.SousChef.iiko
     {
       // The setting name goes into the query unescaped, so it must not contain URL-reserved
       // characters.
-      string requestUri = string.Format("https://plugin-storage.example/api/data/?org={0}&data_type={1}", GeneralSettings.CompanyId, settingName);
+      string requestUri = string.Format(Settings.Default.storageUrl + "?org={0}&data_type={1}", GeneralSettings.CompanyId, settingName);
       string method = "GET";
       try
             {
