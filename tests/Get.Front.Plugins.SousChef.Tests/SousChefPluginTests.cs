@@ -122,24 +122,27 @@ namespace Get.Front.Plugins.SousChef.Tests
         }
 
         [Fact]
-        public void LeavingAnOrderScreenServesTheReadyProducts()
+        public void ReadyProductsStayOffTheScreensUntilLeavingAnOrderScreenServesThem()
         {
             using var till = new Till().Start();
             using var screen = new KitchenScreen(till.Port);
-            var order = till.Order(till.Item("Морс", 1, till.Bar));
+            var order = till.Order(till.Item("Борщ", 1, till.HotKitchen), till.Item("Морс", 1, till.Bar));
             var kitchenOrder = till.Cook(order);
-            var stage = till.Statuses[2].Id;
+            var drink = order.Items[1];
             till.Terminal.LockedOrders.Add(order.Id);
-            screen.Call("move", new { Id = kitchenOrder.Id, Products = new[] { order.Items[0].Id }, SourceStatus = stage });
-            Assert.Equal(OrderItemStatus.CookingStarted, order.Items[0].Status);
+            screen.Call("move", new { Id = kitchenOrder.Id, Products = new[] { drink.Id }, SourceStatus = till.Statuses[2].Id });
+            Assert.Equal(OrderItemStatus.CookingStarted, drink.Status);
+
+            order.EstimatedGuestsCount = 2;
+            till.Terminal.ChangeKitchenOrder(kitchenOrder);
+            Assert.Equal(new[] { "Борщ" }, screen.Call("get")["result"].Single()["Products"].Select(p => (string)p["Name"]));
+
             till.Terminal.LockedOrders.Clear();
-
             till.Terminal.ChangeScreen(new OrderScreen { Order = order });
-            Assert.Equal(OrderItemStatus.CookingStarted, order.Items[0].Status);
+            Assert.Equal(OrderItemStatus.CookingStarted, drink.Status);
             till.Terminal.ChangeScreen(new Screen());
-
-            Assert.Equal(OrderItemStatus.Served, order.Items[0].Status);
-            Assert.Equal(KitchenOrderItemProcessingStatus.Served, kitchenOrder.Items[0].ProcessingStatus);
+            Assert.Equal(OrderItemStatus.Served, drink.Status);
+            Assert.Equal(KitchenOrderItemProcessingStatus.Served, kitchenOrder.Items[1].ProcessingStatus);
         }
 
         [Fact]

@@ -189,7 +189,7 @@ namespace Get.Front.Plugins.SousChef.Transport
 		/// <summary>
 		/// Builds the display record from a kitchen ticket. When currentInfo is given, products
 		/// already on it keep their chosen cooking status, so a refresh does not reset the display.
-		/// itemsToExclude holds kitchen item Ids, not order item Ids.
+		/// itemsToExclude holds order item Ids.
 		/// </summary>
 		public OrderInfo(Resto.Front.Api.Data.Kitchen.IKitchenOrder kitchenOrder, string source, OrderInfo currentInfo = null, List<Guid> itemsToExclude = null)
 		{
@@ -237,10 +237,10 @@ namespace Get.Front.Plugins.SousChef.Transport
 						where !kitchenProducts.Any((Resto.Front.Api.Data.Kitchen.IKitchenOrderCookingItem y) => y.BaseOrderItemId == x.Id)
 						select x.BaseOrderItemId));
 				}
-				// Order items are matched to kitchen items through BaseOrderItemId, but exclusion
-				// is checked against the kitchen item's own Id.
+				// Order items are matched to kitchen items through BaseOrderItemId, and so is the
+				// exclusion.
 				List<Resto.Front.Api.Data.Orders.IOrderProductItem> orderProducts = (from p in order.Items.OfType<Resto.Front.Api.Data.Orders.IOrderProductItem>()
-					where kitchenProducts.Any((Resto.Front.Api.Data.Kitchen.IKitchenOrderCookingItem kp) => kp.BaseOrderItemId == p.Id && !itemsToExclude.Contains(kp.Id))
+					where kitchenProducts.Any((Resto.Front.Api.Data.Kitchen.IKitchenOrderCookingItem kp) => kp.BaseOrderItemId == p.Id && !itemsToExclude.Contains(kp.BaseOrderItemId))
 					select p).ToList();
 				if (kitchenProducts.Count != orderProducts.Count)
 				{

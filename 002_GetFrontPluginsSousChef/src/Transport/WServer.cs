@@ -862,7 +862,7 @@ namespace Get.Front.Plugins.SousChef.Transport
                 // OrderInfo constructor.
                 List<Guid> processedReadyCache = new List<Guid>();
 
-                if (_readyCache.TryGetById(baseOrder.Id, out ReadyCacheData productsCache))
+                if (_readyCache.TryGetById(kitchenOrder.Id, out ReadyCacheData productsCache))
                 {
                     processedReadyCache.AddRange(productsCache.Unprocessed);
                     processedReadyCache.AddRange(productsCache.Processed);
