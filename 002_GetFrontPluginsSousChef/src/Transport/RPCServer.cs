@@ -40,7 +40,7 @@ namespace Get.Front.Plugins.SousChef.Transport
         /// <summary>
         /// The answer to one message of a screen; null for a screen's reply, which gets none.
         /// </summary>
-        internal static string Handle(string message)
+        private static string Handle(string message)
         {
             Dictionary<string, object> request;
             try
