@@ -51,7 +51,7 @@ namespace BackOfficeHost
             }
             form.Controls.Add(tabs);
             form.Load += (s, e) => shown.ForEach(t => t.Page.LoadData(t.Control));
-            form.FormClosed += (s, e) => shown.ForEach(t => t.Page.Closed(t.Control));
+            form.FormClosing += (s, e) => shown.ForEach(t => { t.Page.Closed(t.Control); t.Control.Dispose(); });
             Application.Run(form);
         }
     }
