@@ -13,10 +13,10 @@ namespace Get.Back.Plugins.SousChef.MenuItems.SousChefSettings
     public class SousChefSettings : IDisposable
     {
         /// <summary>
-        /// One static client is shared by every call. Dispose on any instance disposes it for the
-        /// whole process.
+        /// One static client is shared by every call. Dispose on any instance replaces it with a
+        /// new one, so later calls still have a client.
         /// </summary>
-        private static readonly HttpClient _httpClient = new HttpClient(new HttpClientHandler());
+        private static HttpClient _httpClient = new HttpClient(new HttpClientHandler());
 
         public static T LoadExternalSettings<T>(string settingName)
         {
@@ -104,17 +104,27 @@ namespace Get.Back.Plugins.SousChef.MenuItems.SousChefSettings
                 content = new StringContent(parametersJson, Encoding.UTF8, "application/json");
             }
 
-            // Any method other than "POST" is sent as a GET.
-            return method switch
+            // Any method other than "POST" is sent as a GET. A failed request comes wrapped in an
+            // aggregate of a request exception, and is handed on as the web exception the callers
+            // handle.
+            try
             {
-                "POST" => _httpClient.PostAsync(uriWithQuerry.OriginalString, content).Result,
-                _ => _httpClient.GetAsync(uriWithQuerry).Result,
-            };
+                return method switch
+                {
+                    "POST" => _httpClient.PostAsync(uriWithQuerry.OriginalString, content).Result,
+                    _ => _httpClient.GetAsync(uriWithQuerry).Result,
+                };
+            }
+            catch (AggregateException aggregateException) when (aggregateException.InnerException is HttpRequestException requestException)
+            {
+                throw new WebException(requestException.GetBaseException().Message, requestException);
+            }
         }
 
         public void Dispose()
         {
             _httpClient?.Dispose();
+            _httpClient = new HttpClient(new HttpClientHandler());
         }
     }
 }

@@ -137,14 +137,14 @@ namespace Get.Back.Plugins.SousChef.MenuItems.SousChefSettings
                 Resto.UI.Common.Helpers.GuiUtil.ShowMessageBox(this, ex.Message, "SousChef", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     DataStorage temp = new DataStorage(this.LoadSettings());
 
-                    var editedStatus = temp.Statuses.Where(w => w.Id == _currStatus.Id).FirstOrDefault();
+                    var editedStatus = temp.Statuses.Where(w => w.Id == _currStatus?.Id).FirstOrDefault();
                     if (editedStatus != null)
                     {
                         this.StatusNameBox.Text = editedStatus.Name;
                         this.StatusNumberBox.Value = editedStatus.Order;
                     }
 
-                    _savedState = true;
+                    _savedState = false;
                 }
         }
 
@@ -187,7 +187,7 @@ namespace Get.Back.Plugins.SousChef.MenuItems.SousChefSettings
         private void CheckAndSave()
         {
             bool flag = false;
-            if (_statuses != null)
+            if (_statuses != null && _currStatus != null)
             {
                 if (_statuses.HasDuplicates(this._currStatus))
                 {
@@ -254,11 +254,7 @@ namespace Get.Back.Plugins.SousChef.MenuItems.SousChefSettings
                 if (_savedState) return;
                 if (Resto.UI.Common.Helpers.GuiUtil.ShowMessageBox(this, "Сохранитиь настройки?", "SousChef", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) == DialogResult.OK)
                 {
-                    try
-                    {
-                        CheckAndSave();
-                    }
-                    catch { }
+                    CheckAndSave();
                     SaveSettings();
                 }
             }
@@ -293,8 +289,14 @@ namespace Get.Back.Plugins.SousChef.MenuItems.SousChefSettings
                 if (!_savedState && _currStatus != null)
                 {
                     StatusesTreeView.BeforeSelect -= OnBeforeSelected_Click;
-                    CheckAndSave();
-                    StatusesTreeView.BeforeSelect += OnBeforeSelected_Click;
+                    try
+                    {
+                        CheckAndSave();
+                    }
+                    finally
+                    {
+                        StatusesTreeView.BeforeSelect += OnBeforeSelected_Click;
+                    }
                 }
 
                 IStatusRecord selectedStatus;
@@ -439,7 +441,8 @@ namespace Get.Back.Plugins.SousChef.MenuItems.SousChefSettings
 
                 StatusesTreeView.Refresh();
 
-                this.StatusNameBox.Text = StatusesTreeView.SelectedNode.Text;
+                if (StatusesTreeView.SelectedNode != null)
+                    this.StatusNameBox.Text = StatusesTreeView.SelectedNode.Text;
 
                 LockControl();
                 _savedState = false;

@@ -1,8 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
 using Get.Back.Plugins.SousChef.MenuItems.SousChefSettings;
 using Get.Back.Plugins.SousChef.MenuItems.SousChefSettings.DesignSettings;
+using Get.Back.Plugins.SousChef.MenuItems.SousChefSettings.ImportExportSettings;
 using Get.Back.Plugins.SousChef.MenuItems.SousChefSettings.Models;
 using Xunit;
 
@@ -57,6 +61,12 @@ namespace Get.Back.Plugins.SousChef.Tests
             var reloaded = new ColorsDesigner();
             Assert.True(reloaded.GetColorsSettingsByOrderTypeId(Guid.Empty).NotSendDefaultColors);
             Assert.Equal(3, reloaded.GetAll().Count);
+
+            var file = Path.GetTempFileName();
+            typeof(FileHandler).GetMethod("Save", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { file, reloaded.GetAll() });
+            using var dialog = new OpenFileDialog { FileName = file };
+            var imported = (List<ColorRecord>)typeof(FileHandler).GetMethod("Open", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { dialog });
+            Assert.True(imported.Single(c => c.OrderTypeId == Guid.Empty).NotSendDefaultColors);
         }
     }
 }

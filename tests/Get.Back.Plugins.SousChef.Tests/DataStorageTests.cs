@@ -50,6 +50,27 @@ namespace Get.Back.Plugins.SousChef.Tests
             Assert.Null(SousChefSettings.LoadExternalSettings<List<StatusRecord>>("NeverSaved" + Guid.NewGuid()));
             Assert.True(SousChefSettings.SaveExternalSettings(GeneralSettings.CompanyId, new[] { 1, 2 }, "Numbers"));
             Assert.Equal(new[] { 1, 2 }, SousChefSettings.LoadExternalSettings<int[]>("Numbers"));
+
+            new SousChefSettings().Dispose();
+            Assert.Equal(new[] { 1, 2 }, SousChefSettings.LoadExternalSettings<int[]>("Numbers"));
+        }
+
+        [Fact]
+        public void UnreachableStorageShowsAnErrorAndGivesNoSettings()
+        {
+            var storageUrl = GeneralSettings.StorageUrl;
+            GeneralSettings.StorageUrl = "http://127.0.0.1:1/api/data/";
+            try
+            {
+                using var answerer = new DialogAnswerer();
+                Assert.Null(SousChefSettings.LoadExternalSettings<int[]>("Numbers"));
+                Assert.False(SousChefSettings.SaveExternalSettings(GeneralSettings.CompanyId, new[] { 1 }, "Numbers"));
+                Assert.Equal(2, answerer.Texts.Count);
+            }
+            finally
+            {
+                GeneralSettings.StorageUrl = storageUrl;
+            }
         }
     }
 }

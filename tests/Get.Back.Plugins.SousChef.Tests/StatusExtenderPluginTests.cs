@@ -94,6 +94,47 @@ namespace Get.Back.Plugins.SousChef.Tests
             Assert.Equal("Принят", SousChefSettings.LoadExternalSettings<List<StatusRecord>>(GeneralSettings.StatusesSettingsName).Single().Name);
         }
 
+        [Fact]
+        public void StatusesTabSavesNoDuplicateAndKeepsFailedSavesUnsaved()
+        {
+            var statuses = new[] { "A", "B", "C" }.Select((name, i) => new StatusRecord { Id = Guid.NewGuid(), Name = name, Order = i + 1, SubStatuses = new List<SubStatusRecord>() }).ToList();
+            SousChefSettings.SaveExternalSettings(GeneralSettings.CompanyId, statuses, GeneralSettings.StatusesSettingsName);
+            using var answerer = new DialogAnswerer();
+            var form = new Form();
+            var control = new StatusesSettingsTabPage("Настройки статусов").CreateControl();
+            form.Controls.Add(control);
+            form.Show();
+            var tree = Find<TreeView>(control, "StatusesTreeView");
+            var name = Find<TextBox>(control, "StatusNameBox");
+            var buttons = control.Controls["PanelTop"].Controls.Cast<Button>().ToDictionary(b => b.Text);
+            List<string> Saved() => SousChefSettings.LoadExternalSettings<List<StatusRecord>>(GeneralSettings.StatusesSettingsName).Select(s => s.Name).ToList();
+
+            tree.SelectedNode = tree.Nodes[2];
+            buttons["Удалить"].PerformClick();
+            buttons["Добавить"].PerformClick();
+            buttons["Сохранить"].PerformClick();
+            var added = tree.Nodes[2].Text;
+            Assert.Equal(new[] { "A", "B", added }, Saved());
+
+            tree.SelectedNode = tree.Nodes[0];
+            name.Text = "B";
+            tree.SelectedNode = tree.Nodes[2];
+            Assert.Contains("Name and order should be unique. \nSettings have not been saved.", answerer.Texts);
+            name.Text = "A2";
+            tree.SelectedNode = tree.Nodes[1];
+            Assert.Equal("B", name.Text);
+
+            name.Text = added;
+            buttons["Сохранить"].PerformClick();
+            buttons["Сохранить"].PerformClick();
+            Assert.Equal(new[] { "A2", "B", added }, Saved());
+
+            name.Text = added;
+            form.Dispose();
+            Assert.Contains("Сохранитиь настройки?", answerer.Texts);
+            Assert.Equal(new[] { "A2", "B", added }, Saved());
+        }
+
         /// <summary>
         /// A click on the tree's empty area, which clears its selection.
         /// </summary>

@@ -195,8 +195,8 @@ namespace Get.Back.Plugins.SousChef.MenuItems.SousChefSettings.DesignSettings
 
         public bool RemoveColorByOrderTypeId(Guid orderTypeId)
         {
-            // An id with no record resolves to the first record, and that record is removed.
-            var item = GetColorsSettingsByOrderTypeId(orderTypeId);
+            // An id with no record removes nothing.
+            var item = _colorsForOrderTypes.FirstOrDefault(colorRec => colorRec.OrderTypeId == orderTypeId);
             return _colorsForOrderTypes.Remove(item);
         }
 

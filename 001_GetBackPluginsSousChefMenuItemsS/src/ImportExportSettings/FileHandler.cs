@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.Serialization.Json;
 using System.Windows.Forms;
 
 namespace Get.Back.Plugins.SousChef.MenuItems.SousChefSettings.ImportExportSettings
@@ -101,14 +100,13 @@ namespace Get.Back.Plugins.SousChef.MenuItems.SousChefSettings.ImportExportSetti
         }
         private static void Save(string filename, List<ColorRecord> colorRecords)
         {
-            // Export writes with DataContractJsonSerializer but import reads with Json.NET.
-            // ColorRecord must serialize to the same member names under both for an exported file
-            // to import back.
-            DataContractJsonSerializer jsonFormatter = new DataContractJsonSerializer(typeof(List<ColorRecord>));
+            // Export writes with Json.NET, as import reads, so ColorRecord's JSON names hold both
+            // ways and an exported file imports back.
+            JsonSerializer jsonFormatter = new JsonSerializer();
             // FileMode.Create overwrites an existing file of the same name.
-            using (FileStream fs = new FileStream(filename, FileMode.Create))
+            using (StreamWriter fs = new StreamWriter(new FileStream(filename, FileMode.Create)))
             {
-                jsonFormatter.WriteObject(fs, colorRecords);
+                jsonFormatter.Serialize(fs, colorRecords);
             }
         }
     }
