@@ -150,17 +150,16 @@ namespace Get.Front.Plugins.SousChef
 
                 if (existingProcesses.Length == 0)
                 {
+                    Process process = new Process();
+                    process.StartInfo.FileName = exePath;
+                    process.StartInfo.UseShellExecute = true;
+                    // The runas verb only takes effect with UseShellExecute set to true. It is used
+                    // when the till runs as administrator; anyone else starts the app as themselves.
                     if(IsRunAsAdmin())
-                    {
-                        Process process = new Process();
-                        process.StartInfo.FileName = exePath;
-                        process.StartInfo.UseShellExecute = true;
-                        // The runas verb only takes effect with UseShellExecute set to true.
                         process.StartInfo.Verb = "runas";
-                        process.StartInfo.WindowStyle = ProcessWindowStyle.Minimized;
-                        process.StartInfo.CreateNoWindow = false;
-                        process.Start();
-                    }
+                    process.StartInfo.WindowStyle = ProcessWindowStyle.Minimized;
+                    process.StartInfo.CreateNoWindow = false;
+                    process.Start();
                 }
                 else
                 {

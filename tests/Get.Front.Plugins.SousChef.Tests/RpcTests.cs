@@ -50,6 +50,24 @@ namespace Get.Front.Plugins.SousChef.Tests
         }
 
         [Fact]
+        public void ProductsServedBeforeAStageMismatchAreStillServed()
+        {
+            using var till = new Till().Start();
+            using var screen = new KitchenScreen(till.Port);
+            var order = till.Order(till.Item("Борщ", 1, till.HotKitchen), till.Item("Плов", 1, till.HotKitchen));
+            var kitchenOrder = till.Cook(order);
+            var soup = order.Items[0];
+            foreach (var stage in till.HotKitchenStages.Take(2))
+                screen.Call("move", new { Id = kitchenOrder.Id, Products = new[] { soup.Id }, SourceStatus = stage });
+
+            screen.Call("move", new { Id = kitchenOrder.Id, Products = order.Items.Select(i => i.Id), SourceStatus = till.HotKitchenStages[2] });
+            till.Terminal.ChangeScreen(new Resto.Front.Api.Host.Screen());
+
+            Assert.Equal(OrderItemStatus.Served, soup.Status);
+            Assert.Equal(KitchenOrderItemProcessingStatus.Idle, kitchenOrder.Items[1].ProcessingStatus);
+        }
+
+        [Fact]
         public void SettingsGiveTheStatusesAndTheOrderTypesWithIconsAndColours()
         {
             using var till = new Till();

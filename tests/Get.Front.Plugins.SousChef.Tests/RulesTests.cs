@@ -22,6 +22,19 @@ namespace Get.Front.Plugins.SousChef.Tests
         }
 
         [Fact]
+        public void AnOrderThatCannotBeBuiltStaysOffTheScreens()
+        {
+            using var till = new Till().Start();
+            using var screen = new KitchenScreen(till.Port);
+            var order = till.Order(till.Item("Борщ", 1, till.HotKitchen));
+            order.Waiter = null;
+
+            till.Cook(order);
+
+            Assert.Empty(screen.Call("get")["result"]);
+        }
+
+        [Fact]
         public void CachedStagesSurviveARestart()
         {
             using var till = new Till().Start();

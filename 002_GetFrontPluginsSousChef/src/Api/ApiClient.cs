@@ -12,8 +12,9 @@ namespace Get.Front.Plugins.SousChef.Api
 
     public ApiClient()
     {
-      // The constructor replaces the shared static client, so Request fails with a null client
-      // until one ApiClient has been created.
+      // The constructor replaces the shared static client, disposing the one it replaces, so
+      // Request fails with a null client until one ApiClient has been created.
+      _httpClient?.Dispose();
       _httpClient = new HttpClient((HttpMessageHandler) new HttpClientHandler());
     }
 

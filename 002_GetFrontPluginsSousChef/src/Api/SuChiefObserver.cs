@@ -6,6 +6,7 @@ using Resto.Front.Api.Data.Kitchen;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Screens;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -159,8 +160,8 @@ namespace Get.Front.Plugins.SousChef.Api
         /// screen change.
         /// </summary>
         private static
-            Dictionary<Guid, List<IOrderProductItem>> _failedOrderItems =
-                new Dictionary<Guid, List<IOrderProductItem>>();
+            ConcurrentDictionary<Guid, List<IOrderProductItem>> _failedOrderItems =
+                new ConcurrentDictionary<Guid, List<IOrderProductItem>>();
 
         /// <summary>
         /// Each portion beyond the first is split off as its own item: an amount of 3 gives two
@@ -180,7 +181,7 @@ namespace Get.Front.Plugins.SousChef.Api
                     {
                         // Reloaded before each item so the edit session is built on the latest
                         // revision.
-                        order = PluginContext.Operations.TryGetOrderById(order.Id);
+                        order = PluginContext.Operations.TryGetOrderById(order.Id) ?? order;
                         var splitEditSession = PluginContext.Operations.CreateEditSession();
                         PluginContext.Log.Info((isReSplit ? "Re-split" : "Split") +
                                             $" order operations for order #{order.Number}({order.Id})");
@@ -279,7 +280,7 @@ namespace Get.Front.Plugins.SousChef.Api
                         {
                             SplitOrderCookingItems(spitItems.Value, IOrderById, true);
                         }
-                        _failedOrderItems.Remove(spitItems.Key);
+                        _failedOrderItems.TryRemove(spitItems.Key, out _);
                     }
                     PluginContext.Log.Info("[OnScreenChanged] _failedOrderItems processed!");
                 }

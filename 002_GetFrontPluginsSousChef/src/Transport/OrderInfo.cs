@@ -45,7 +45,7 @@ namespace Get.Front.Plugins.SousChef.Transport
 			}
 			set
 			{
-				if (!_comment.Equals(value))
+				if (!string.Equals(_comment, value))
 				{
 					_comment = value;
 					OrderInfoChangedEventArgs orderInfoChangedEventArgs = new OrderInfoChangedEventArgs(this);
@@ -69,7 +69,7 @@ namespace Get.Front.Plugins.SousChef.Transport
 			}
 			set
 			{
-				if (!_waiter.Equals(value))
+				if (!string.Equals(_waiter, value))
 				{
 					_waiter = value;
 					OrderInfoChangedEventArgs orderInfoChangedEventArgs = new OrderInfoChangedEventArgs(this);
@@ -92,7 +92,7 @@ namespace Get.Front.Plugins.SousChef.Transport
 					return;
 				}
 				_type = value;
-				new OrderInfoChangedEventArgs(this);
+				this.OrderInfoChanged?.Invoke(this, new OrderInfoChangedEventArgs(this));
 			}
 		}
 
@@ -234,7 +234,7 @@ namespace Get.Front.Plugins.SousChef.Transport
 				if (kitchenProducts.Count != kitchenOrder.Items.Count)
 				{
 					PluginContext.Log.Warn("Kitchen order products Ids without correct status: " + string.Join("; ", from x in kitchenOrder.Items
-						where !kitchenProducts.Any((Resto.Front.Api.Data.Kitchen.IKitchenOrderCookingItem y) => y.BaseOrderItemId == x.Id)
+						where !kitchenProducts.Any((Resto.Front.Api.Data.Kitchen.IKitchenOrderCookingItem y) => y.Id == x.Id)
 						select x.BaseOrderItemId));
 				}
 				// Order items are matched to kitchen items through BaseOrderItemId, and so is the
@@ -266,6 +266,7 @@ namespace Get.Front.Plugins.SousChef.Transport
 			catch (Exception ex)
 			{
 				PluginContext.Log.Error("Error in OrderInfo constructing", ex);
+				throw;
 			}
 		}
 
@@ -345,6 +346,7 @@ namespace Get.Front.Plugins.SousChef.Transport
 									existingProduct.Modifiers.Add(newModifier);
 								}
 							}
+							existingProduct.Modifiers.RemoveAll((Modifier x) => !position.AssignedModifiers.Any((Resto.Front.Api.Data.Orders.IOrderModifierItem m) => m.Product.Name == x.Name));
 							list.Add(existingProduct);
 							continue;
 						}

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using Get.Front.Plugins.SousChef.DTOs;
 using Get.Front.Plugins.SousChef.Services;
@@ -31,7 +32,7 @@ namespace Get.Front.Plugins.SousChef.Transport
 
         private static OrderInfo _previousOrderInfoUpdate;
 
-        private static Dictionary<Guid, List<IOrderProductItem>> _failedOrderItems = new Dictionary<Guid, List<IOrderProductItem>>();
+        private static ConcurrentDictionary<Guid, List<IOrderProductItem>> _failedOrderItems = new ConcurrentDictionary<Guid, List<IOrderProductItem>>();
 
         public WServer()
         {
@@ -205,7 +206,7 @@ namespace Get.Front.Plugins.SousChef.Transport
 
                     // The entry is removed after a successful retry, and also when the base order
                     // no longer exists.
-                    _failedOrderItems.Remove(failedOrder.Key);
+                    _failedOrderItems.TryRemove(failedOrder.Key, out _);
                 }
 
                 PluginContext.Log.Info("[LegacyService] _failedOrderItems processed!");
@@ -331,7 +332,7 @@ namespace Get.Front.Plugins.SousChef.Transport
                 {
                     // Products that are missing or deleted in the iiko order are dropped from the
                     // cached order.
-                    if (!ProductsContains(kitchenOrder.BaseOrderId, product))
+                    if (kitchenOrder != null && !ProductsContains(kitchenOrder.BaseOrderId, product))
                     {
                         continue;
                     }
@@ -364,12 +365,15 @@ namespace Get.Front.Plugins.SousChef.Transport
 
                     var terminalStatus = product.Statuses.Last();
                     // One product in a stage other than the one the screen requested aborts the
-                    // whole request. Nothing is saved, and the screen gets the cached order back
-                    // so it can resynchronise.
+                    // rest of the request, and the screen gets the cached order back so it can
+                    // resynchronise. Products served earlier in the request still go to the ready
+                    // cache.
                     if (product.Status != sourceStatus)
                     {
                         PluginContext.Log.Info($"Products status {product.Status} is not equal products status from request.");
                         RPCServer.Notify("update", order);
+                        if (readyProductsId.Any())
+                            AddProductsToReadyCache(orderId, readyProductsId);
                         return;
                     }
 
@@ -440,7 +444,7 @@ namespace Get.Front.Plugins.SousChef.Transport
 
                 // Both the old list and the rebuilt list are checked, and a send is forced once
                 // every product is in its last stage.
-                var allProductsReady = order.Products.All(p => p.Status == p.Statuses?.Last()) && updatedProducts.All(p => p.Status == p.Statuses?.Last()); // если все продукты готовы, то надо обновить
+                var allProductsReady = order.Products.All(p => p.Status == p.Statuses?.LastOrDefault()) && updatedProducts.All(p => p.Status == p.Statuses?.LastOrDefault()); // если все продукты готовы, то надо обновить
                 var productsEquals = OrderInfo.ProductsEquals(order.Products, updatedProducts);
                 var statusesChanged = OrderInfo.StatusesChanged(updatedProducts); // если изменился статус у продукта
                 var needToSendUpdate = !productsEquals || allProductsReady || statusesChanged;
@@ -869,6 +873,10 @@ namespace Get.Front.Plugins.SousChef.Transport
                 }
 
                 orderInfoNew = new OrderInfo(kitchenOrder, "lagacy 567", orderInfoOld, processedReadyCache);
+                if (orderInfoNew.Id == Guid.Empty)
+                {
+                    return;
+                }
 
                 // Each field is replaced only when the new value differs, so the cached instance
                 // and unchanged references are kept.
