@@ -35,6 +35,20 @@ namespace Get.Front.Plugins.SousChef.Tests
         }
 
         [Fact]
+        public void ACachedOrderKeepsItsIdWhenItsBaseOrderIsGone()
+        {
+            using var till = new Till().Start();
+            using var screen = new KitchenScreen(till.Port);
+            var order = till.Order(till.Item("Борщ", 1, till.HotKitchen));
+            var kitchenOrder = till.Cook(order);
+            till.Terminal.Orders.Remove(order);
+
+            till.Reconcile();
+
+            Assert.Equal(kitchenOrder.Id, (Guid)screen.Call("get")["result"].Single()["Id"]);
+        }
+
+        [Fact]
         public void CachedStagesSurviveARestart()
         {
             using var till = new Till().Start();

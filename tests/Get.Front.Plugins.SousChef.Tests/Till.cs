@@ -140,6 +140,15 @@ namespace Get.Front.Plugins.SousChef.Tests
         }
 
         /// <summary>
+        /// One pass of the reconcile timer, which otherwise first runs 15 seconds after start.
+        /// </summary>
+        public void Reconcile()
+        {
+            var server = typeof(SuChiefObserver).GetProperty("_server", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            server.GetType().GetMethod("CompateCacheAndIikoOrdersTimerCallBack", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(server, new object[] { null });
+        }
+
+        /// <summary>
         /// iikoFront ends the plug-in's process at shutdown; in one test process its reconcile
         /// timer would otherwise go on into the next test's terminal.
         /// </summary>
