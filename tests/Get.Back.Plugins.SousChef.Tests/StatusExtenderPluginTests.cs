@@ -35,13 +35,9 @@ namespace Get.Back.Plugins.SousChef.Tests
                 Id = Guid.NewGuid(), Name = "Готовится", Order = 1, Categories = new List<Guid>(),
                 SubStatuses = new List<SubStatusRecord> { new SubStatusRecord { Id = Guid.NewGuid(), Name = "Жарка", Order = 1, IsSub = true } }
             };
-            Assert.True(SousChefSettings.SaveExternalSettings(GeneralSettings.CompanyId, new List<StatusRecord> { cooking }, GeneralSettings.StatusesSettingsName));
-
             using var answerer = new DialogAnswerer();
             using var form = new Form();
-            var control = new StatusesSettingsTabPage("Настройки статусов").CreateControl();
-            form.Controls.Add(control);
-            form.Show();
+            var control = ShowStatusesTab(form, new List<StatusRecord> { cooking });
             var tree = Find<TreeView>(control, "StatusesTreeView");
             var buttons = control.Controls["PanelTop"].Controls.Cast<Button>().ToDictionary(b => b.Text);
             Assert.Equal("Готовится", tree.Nodes[0].Text);
@@ -78,12 +74,9 @@ namespace Get.Back.Plugins.SousChef.Tests
         public void StatusesTabAsksToSaveChangesWhenItGoesAway()
         {
             var statuses = new List<StatusRecord> { new StatusRecord { Id = Guid.NewGuid(), Name = "Новый", Order = 1, SubStatuses = new List<SubStatusRecord>() } };
-            SousChefSettings.SaveExternalSettings(GeneralSettings.CompanyId, statuses, GeneralSettings.StatusesSettingsName);
             using var answerer = new DialogAnswerer();
             var form = new Form();
-            var control = new StatusesSettingsTabPage("Настройки статусов").CreateControl();
-            form.Controls.Add(control);
-            form.Show();
+            var control = ShowStatusesTab(form, statuses);
             Find<TreeView>(control, "StatusesTreeView").SelectedNode = null;
             Find<TreeView>(control, "StatusesTreeView").SelectedNode = Find<TreeView>(control, "StatusesTreeView").Nodes[0];
 
@@ -98,12 +91,9 @@ namespace Get.Back.Plugins.SousChef.Tests
         public void StatusesTabSavesNoDuplicateAndKeepsFailedSavesUnsaved()
         {
             var statuses = new[] { "A", "B", "C" }.Select((name, i) => new StatusRecord { Id = Guid.NewGuid(), Name = name, Order = i + 1, SubStatuses = new List<SubStatusRecord>() }).ToList();
-            SousChefSettings.SaveExternalSettings(GeneralSettings.CompanyId, statuses, GeneralSettings.StatusesSettingsName);
             using var answerer = new DialogAnswerer();
             var form = new Form();
-            var control = new StatusesSettingsTabPage("Настройки статусов").CreateControl();
-            form.Controls.Add(control);
-            form.Show();
+            var control = ShowStatusesTab(form, statuses);
             var tree = Find<TreeView>(control, "StatusesTreeView");
             var name = Find<TextBox>(control, "StatusNameBox");
             var buttons = control.Controls["PanelTop"].Controls.Cast<Button>().ToDictionary(b => b.Text);
@@ -133,6 +123,18 @@ namespace Get.Back.Plugins.SousChef.Tests
             form.Dispose();
             Assert.Contains("Сохранитиь настройки?", answerer.Texts);
             Assert.Equal(new[] { "A2", "B", added }, Saved());
+        }
+
+        /// <summary>
+        /// The statuses in storage, and the statuses tab made and shown in the form, as iikoOffice shows it.
+        /// </summary>
+        private static Control ShowStatusesTab(Form form, List<StatusRecord> statuses)
+        {
+            Assert.True(SousChefSettings.SaveExternalSettings(GeneralSettings.CompanyId, statuses, GeneralSettings.StatusesSettingsName));
+            var control = new StatusesSettingsTabPage("Настройки статусов").CreateControl();
+            form.Controls.Add(control);
+            form.Show();
+            return control;
         }
 
         /// <summary>

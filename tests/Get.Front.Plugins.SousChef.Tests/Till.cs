@@ -144,9 +144,14 @@ namespace Get.Front.Plugins.SousChef.Tests
         /// </summary>
         public void Reconcile()
         {
-            var server = typeof(SuChiefObserver).GetProperty("_server", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var server = Server;
             server.GetType().GetMethod("CompateCacheAndIikoOrdersTimerCallBack", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(server, new object[] { null });
         }
+
+        /// <summary>
+        /// The observers' shared WServer, null before a start got that far.
+        /// </summary>
+        private static object Server => typeof(SuChiefObserver).GetProperty("_server", BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null);
 
         /// <summary>
         /// iikoFront ends the plug-in's process at shutdown; in one test process its reconcile
@@ -154,7 +159,7 @@ namespace Get.Front.Plugins.SousChef.Tests
         /// </summary>
         private static void StopReconcileTimer()
         {
-            var server = typeof(SuChiefObserver).GetProperty("_server", BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null);
+            var server = Server;
             (server?.GetType().GetProperty("_compateCacheAndIikoOrdersTimer", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(server) as IDisposable)?.Dispose();
         }
 
