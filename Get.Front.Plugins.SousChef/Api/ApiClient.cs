@@ -18,7 +18,7 @@ namespace Get.Front.Plugins.SousChef.Api
       _httpClient = new HttpClient((HttpMessageHandler) new HttpClientHandler());
     }
 
-    public static HttpResponseMessage Request(Uri uriWithQuerry, string method, object parameters = null)
+    public static HttpResponseMessage Request(Uri uriWithQuery, string method, object parameters = null)
     {
       // These process-wide ServicePointManager settings are applied on every request and affect
       // all HTTP traffic in the process.
@@ -26,14 +26,14 @@ namespace Get.Front.Plugins.SousChef.Api
       ServicePointManager.SecurityProtocol = SecurityProtocolType.SystemDefault;
       StringContent stringContent = (StringContent) null;
       // A null parameter serializes to the text "null", so a body is always created.
-      string str = JsonConvert.SerializeObject(parameters);
-      if (str != null)
-        stringContent = new StringContent(str, Encoding.UTF8, "application/json");
+      string parametersJson = JsonConvert.SerializeObject(parameters);
+      if (parametersJson != null)
+        stringContent = new StringContent(parametersJson, Encoding.UTF8, "application/json");
       // Any method other than "POST" is sent as GET.
       if (!(method == "POST"))
-        return _httpClient.GetAsync(uriWithQuerry).Result;
+        return _httpClient.GetAsync(uriWithQuery).Result;
       
-      return _httpClient.PostAsync(uriWithQuerry.OriginalString, (HttpContent) stringContent).Result;
+      return _httpClient.PostAsync(uriWithQuery.OriginalString, (HttpContent) stringContent).Result;
     }
 
     public void Dispose()

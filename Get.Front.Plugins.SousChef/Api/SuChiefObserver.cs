@@ -49,7 +49,7 @@ namespace Get.Front.Plugins.SousChef.Api
                 WServer.Delete(kitchenOrder.Id);
         }
 
-        private void OnCafeSessionClosing((IReceiptPrinter priner, Resto.Front.Api.UI.IViewManager viewManager) obj)
+        private void OnCafeSessionClosing((IReceiptPrinter printer, Resto.Front.Api.UI.IViewManager viewManager) obj)
         {
             try
             {
@@ -75,8 +75,8 @@ namespace Get.Front.Plugins.SousChef.Api
                     PluginContext.Log.Info("Kitchen order id or base order id is empty, may be order from another terminal group");
                     return;
                 }
-                IOrder IOrderById = PluginContext.Operations.TryGetOrderById(entity.BaseOrderId);
-                if (IOrderById == null)
+                IOrder order = PluginContext.Operations.TryGetOrderById(entity.BaseOrderId);
+                if (order == null)
                 {
                     PluginContext.Log.Warn(
                         $"For kitchen order #{entity.Number} with id {entity.BaseOrderId} ({entity.Id}) base order is null, maybe he was deleted after closed cafe session");
@@ -84,55 +84,55 @@ namespace Get.Front.Plugins.SousChef.Api
                 }
                 // Splitting is attempted only while the order is New; other statuses skip straight
                 // to cache handling.
-                if (IOrderById.Status == OrderStatus.New)
+                if (order.Status == OrderStatus.New)
                     try
                     {
-                        var items = IOrderById
+                        var items = order
                             .Items
                             .OfType<IOrderProductItem>()
                             .Where(p => p.Amount > 1 && p.Status >= OrderItemStatus.CookingStarted && !p.Deleted).ToList();
                         if (items.Any())
                         {
-                            SplitOrderCookingItems(items, IOrderById);
+                            SplitOrderCookingItems(items, order);
                             // Reloaded because the split changes the order's items; later checks
                             // must see the new state.
-                            IOrderById = PluginContext.Operations.GetOrderById(IOrderById.Id);
+                            order = PluginContext.Operations.GetOrderById(order.Id);
                         }
                     }
                     catch (Exception e)
                     {
                         PluginContext.Log.Error("Got error while trying to process item", e);
                     }
-                if (IOrderById != null && IOrderById.Status == OrderStatus.Bill)
+                if (order != null && order.Status == OrderStatus.Bill)
                     PluginContext.Log.Info(
-                        $"Could not split items in order with id {IOrderById.Id}({entity.Id}), because order status == Bill");
-                IKitchenOrder IKitchenOrderById = PluginContext.Operations.TryGetKitchenOrderById(entity.Id);
-                if (IKitchenOrderById == null)
+                        $"Could not split items in order with id {order.Id}({entity.Id}), because order status == Bill");
+                IKitchenOrder kitchenOrder = PluginContext.Operations.TryGetKitchenOrderById(entity.Id);
+                if (kitchenOrder == null)
                 {
                     PluginContext.Log.Error($"Kitchen order {entity.Number} ({entity.Id}) not found. Base order id: {entity.BaseOrderId}.");
                     return;
                 }
-                // IOrderById cannot be null here after the earlier return, so only the Deleted
+                // order cannot be null here after the earlier return, so only the Deleted
                 // status drives this branch.
-                if (IOrderById == null || IOrderById.Status == OrderStatus.Deleted)
+                if (order == null || order.Status == OrderStatus.Deleted)
                 {
-                    WServer.Delete(IKitchenOrderById.Id);
+                    WServer.Delete(kitchenOrder.Id);
                     return;
                 }
-                PluginContext.Log.Info("Kitchen order products Ids: " + string.Join("; ", IKitchenOrderById.Items.Select(x => x.BaseOrderItemId)));
+                PluginContext.Log.Info("Kitchen order products Ids: " + string.Join("; ", kitchenOrder.Items.Select(x => x.BaseOrderItemId)));
                 OrderInfo orderInfo;
                 // The first sighting of a kitchen order always goes into the cache with no
                 // comparison.
-                if (!WServer.OrderCache.TryGetById(IKitchenOrderById.Id, out orderInfo))
+                if (!WServer.OrderCache.TryGetById(kitchenOrder.Id, out orderInfo))
                 {
-                    _server.AddOrUpdate(IKitchenOrderById);
-                    var itemsId = IKitchenOrderById.Items.Select(i => i.Id.ToString());
-                    PluginContext.Log.Info($"Adding orderCache data ORDERID = {IKitchenOrderById.BaseOrderId}({IKitchenOrderById.Id}) with ITEMS {string.Join(";", itemsId)}");
+                    _server.AddOrUpdate(kitchenOrder);
+                    var itemsId = kitchenOrder.Items.Select(i => i.Id.ToString());
+                    PluginContext.Log.Info($"Adding orderCache data ORDERID = {kitchenOrder.BaseOrderId}({kitchenOrder.Id}) with ITEMS {string.Join(";", itemsId)}");
                     PluginContext.Log.Info(
                         "=================================================================================================");
                     return;
                 }
-                OrderInfo currOrderInfo = new OrderInfo(IKitchenOrderById, "observer 120", orderInfo, null);
+                OrderInfo currOrderInfo = new OrderInfo(kitchenOrder, "observer 120", orderInfo, null);
                 // Tables are compared only one way by number: a table added to the current order
                 // alone does not count as a change.
                 if (orderInfo.Comment == currOrderInfo.Comment && orderInfo.Guests == currOrderInfo.Guests &&
@@ -143,9 +143,9 @@ namespace Get.Front.Plugins.SousChef.Api
                     PluginContext.Log.Warn($"Cache not updated. Order #{orderInfo.Number}({orderInfo.Id}) NOT changed, return.");
                     return;
                 }
-                _server.AddOrUpdate(IKitchenOrderById);
-                var iItemsId = IKitchenOrderById.Items.Select(i => i.Id.ToString());
-                PluginContext.Log.Info($"Updating orderCache data ORDERID = {IKitchenOrderById.BaseOrderId}({IKitchenOrderById.Id}) with ITEMS {string.Join(";", iItemsId)}");
+                _server.AddOrUpdate(kitchenOrder);
+                var iItemsId = kitchenOrder.Items.Select(i => i.Id.ToString());
+                PluginContext.Log.Info($"Updating orderCache data ORDERID = {kitchenOrder.BaseOrderId}({kitchenOrder.Id}) with ITEMS {string.Join(";", iItemsId)}");
                 PluginContext.Log.Info(
                     "=================================================================================================");
             }
@@ -273,14 +273,14 @@ namespace Get.Front.Plugins.SousChef.Api
                 // whether or not the order still exists.
                 if (_failedOrderItems?.Count > 0)
                 {
-                    foreach (var spitItems in _failedOrderItems.ToList())
+                    foreach (var failedSplit in _failedOrderItems.ToList())
                     {
-                        IOrder IOrderById = PluginContext.Operations.TryGetOrderById(spitItems.Key);
-                        if (IOrderById != null)
+                        IOrder orderById = PluginContext.Operations.TryGetOrderById(failedSplit.Key);
+                        if (orderById != null)
                         {
-                            SplitOrderCookingItems(spitItems.Value, IOrderById, true);
+                            SplitOrderCookingItems(failedSplit.Value, orderById, true);
                         }
-                        _failedOrderItems.TryRemove(spitItems.Key, out _);
+                        _failedOrderItems.TryRemove(failedSplit.Key, out _);
                     }
                     PluginContext.Log.Info("[OnScreenChanged] _failedOrderItems processed!");
                 }

@@ -27,7 +27,7 @@ namespace Get.Front.Plugins.SousChef.Transport
 		/// This initializer covers the JSON constructor. The kitchen-order constructor sets it
 		/// again explicitly.
 		/// </summary>
-		private readonly string _modifireSeparator = Settings.Default.checkModifireseparator;
+		private readonly string _modifierSeparator = Settings.Default.checkModifireseparator;
 
 		public Guid Id { get; set; }
 
@@ -130,8 +130,8 @@ namespace Get.Front.Plugins.SousChef.Transport
 				{
 					// Differences are checked in both directions with ProductComparer. If neither
 					// side has anything extra, the new array is ignored and no event fires.
-					Product[] source = _products.Except(value, (IEqualityComparer<Product>)new ProductComparer()).ToArray();
-					if (!value.Except(_products, (IEqualityComparer<Product>)new ProductComparer()).ToArray().Any() && !source.Any())
+					Product[] removedProducts = _products.Except(value, (IEqualityComparer<Product>)new ProductComparer()).ToArray();
+					if (!value.Except(_products, (IEqualityComparer<Product>)new ProductComparer()).ToArray().Any() && !removedProducts.Any())
 					{
 						return;
 					}
@@ -193,7 +193,7 @@ namespace Get.Front.Plugins.SousChef.Transport
 		/// </summary>
 		public OrderInfo(Resto.Front.Api.Data.Kitchen.IKitchenOrder kitchenOrder, string source, OrderInfo currentInfo = null, List<Guid> itemsToExclude = null)
 		{
-			_modifireSeparator = Settings.Default.checkModifireseparator;
+			_modifierSeparator = Settings.Default.checkModifireseparator;
 			try
 			{
 				itemsToExclude = itemsToExclude ?? new List<Guid>();
@@ -249,16 +249,16 @@ namespace Get.Front.Plugins.SousChef.Transport
 						select x.BaseOrderItemId));
 				}
 				List<Product> products = ConstructProductList(orderProducts, currentInfo, source, kitchenOrder.OrderType?.Id);
-				List<Table> list = new List<Table>();
+				List<Table> tables = new List<Table>();
 				foreach (Resto.Front.Api.Data.Organization.Sections.ITable table in order.Tables)
 				{
-					list.Add(new Table
+					tables.Add(new Table
 					{
 						Number = table.Number.ToString()
 					});
 				}
 				_products = products.ToArray();
-				_tables = list.ToArray();
+				_tables = tables.ToArray();
 				// Subscribed last, so the server is notified only about changes made after a full
 				// construction. The JSON constructor never subscribes.
 				OrderInfoChanged += WServer.NotifyUpdate;
@@ -272,7 +272,7 @@ namespace Get.Front.Plugins.SousChef.Transport
 
 		private List<Product> ConstructProductList(List<Resto.Front.Api.Data.Orders.IOrderProductItem> orderProducts, OrderInfo currentOrder, string source, Guid? orderTypeId)
 		{
-			List<Product> list = new List<Product>();
+			List<Product> products = new List<Product>();
 			try
 			{
 				foreach (Resto.Front.Api.Data.Orders.IOrderProductItem position in orderProducts)
@@ -341,13 +341,13 @@ namespace Get.Front.Plugins.SousChef.Transport
 										Amount = modifier.Amount,
 										FontColor = modifierFontColor,
 										BackgroundColor = modifierBackgroundColor,
-										AllowHiding = modifier.Product.Name.Contains(_modifireSeparator)
+										AllowHiding = modifier.Product.Name.Contains(_modifierSeparator)
 									};
 									existingProduct.Modifiers.Add(newModifier);
 								}
 							}
 							existingProduct.Modifiers.RemoveAll((Modifier x) => !position.AssignedModifiers.Any((Resto.Front.Api.Data.Orders.IOrderModifierItem m) => m.Product.Name == x.Name));
-							list.Add(existingProduct);
+							products.Add(existingProduct);
 							continue;
 						}
 						// A product that is new to the order starts at the first status of its
@@ -383,7 +383,7 @@ namespace Get.Front.Plugins.SousChef.Transport
 							Amount = assignedModifier.Amount,
 							FontColor = assignedFontColor,
 							BackgroundColor = assignedBackgroundColor,
-							AllowHiding = assignedModifier.Product.Name.Contains(_modifireSeparator)
+							AllowHiding = assignedModifier.Product.Name.Contains(_modifierSeparator)
 						};
 						modifiers.Add(modifierItem);
 					}
@@ -395,9 +395,9 @@ namespace Get.Front.Plugins.SousChef.Transport
 							ReferenceLoopHandling = ReferenceLoopHandling.Ignore
 						}));
 					}
-					list.Add(product);
+					products.Add(product);
 				}
-				return list;
+				return products;
 			}
 			catch (Exception ex)
 			{
@@ -420,12 +420,12 @@ namespace Get.Front.Plugins.SousChef.Transport
 			{
 				return false;
 			}
-			bool needToStop = true;
+			bool allMatched = true;
 			// The longer collection is walked, and a partner is looked up for each of its products
 			// in the shorter one. With equal counts, second is the one walked.
-			bool flag = first.Count() > second.Count();
-			List<Product> firstBuffer = (flag ? first.ToList() : second);
-			List<Product> secondBuffer = (flag ? second : first.ToList());
+			bool firstIsLonger = first.Count() > second.Count();
+			List<Product> firstBuffer = (firstIsLonger ? first.ToList() : second);
+			List<Product> secondBuffer = (firstIsLonger ? second : first.ToList());
 			foreach (Product item in firstBuffer)
 			{
 				// A partner needs the same Id, flags, status, amount, colours, comment, cooking
@@ -434,11 +434,11 @@ namespace Get.Front.Plugins.SousChef.Transport
 				// field.
 				if (secondBuffer.FirstOrDefault((Product p) => p.Id == item.Id && p.IsDeleted == item.IsDeleted && p.Status == item.Status && p.Statuses.All((Guid s) => item.Statuses.Contains(s)) && p.Amount == item.Amount && p.BackgroundColor == item.BackgroundColor && p.Comment == item.Comment && p.CommentBackgroundColor == item.CommentBackgroundColor && p.CommentFontColor == item.CommentFontColor && p.CookingTime == item.CookingTime && p.Name == item.Name && p.Modifiers.All((Modifier firstMod) => item.Modifiers.FirstOrDefault((Modifier secondMod) => firstMod.AllowHiding == secondMod.AllowHiding && firstMod.BackgroundColor == secondMod.BackgroundColor && firstMod.FontColor == secondMod.FontColor && firstMod.Amount == secondMod.Amount && firstMod.Name == secondMod.Name) != null) && Product.StatusEquals(item, p)) == null)
 				{
-					needToStop = false;
+					allMatched = false;
 					break;
 				}
 			}
-			return needToStop;
+			return allMatched;
 		}
 
 		private static bool TablesEquals(Table[] first, List<Table> second)
@@ -451,9 +451,9 @@ namespace Get.Front.Plugins.SousChef.Transport
 			{
 				return false;
 			}
-			bool flag = first.Count() > second.Count();
-			List<Table> firstBuffer = (flag ? first.ToList() : second);
-			List<Table> secondBuffer = (flag ? second : first.ToList());
+			bool firstIsLonger = first.Count() > second.Count();
+			List<Table> firstBuffer = (firstIsLonger ? first.ToList() : second);
+			List<Table> secondBuffer = (firstIsLonger ? second : first.ToList());
 			// Tables are compared by Number only.
 			return firstBuffer.All((Table ft) => secondBuffer.FirstOrDefault((Table st) => st.Number == ft.Number) != null);
 		}

@@ -18,7 +18,7 @@ namespace Get.Front.Plugins.SousChef.Transport
     {
         public static OrderCache<OrderInfo> OrderCache;
 
-        private Timer _compateCacheAndIikoOrdersTimer { get; set; }
+        private Timer _compareCacheAndIikoOrdersTimer { get; set; }
 
         private static OrderCache<ReadyCacheData> _readyCache { get; set; }
 
@@ -52,7 +52,7 @@ namespace Get.Front.Plugins.SousChef.Transport
                 CheckCache(ref OrderCache);
                 // The first check runs 15 000 ms after start; the period is 15 000 000 ms, so
                 // later checks come only every 250 minutes.
-                _compateCacheAndIikoOrdersTimer = new Timer(CompateCacheAndIikoOrdersTimerCallBack, null, dueTime: 15000, period: 15000000);
+                _compareCacheAndIikoOrdersTimer = new Timer(CompareCacheAndIikoOrdersTimerCallBack, null, dueTime: 15000, period: 15000000);
 
                 var kitchenOrders = PluginContext.Operations.GetKitchenOrders().Where(o => o.Id != Guid.Empty);
                 foreach (var kitchenOrder in kitchenOrders)
@@ -73,15 +73,15 @@ namespace Get.Front.Plugins.SousChef.Transport
                         OrderInfo orderInfo = new(kitchenOrder, "legacy 57", oldOrderInfo);
                         AddOrUpdate(orderInfo, "WServer", true);
 
-                        var strPrIds = orderInfo.Products.Select(i => i.Id.ToString());
-                        PluginContext.Log.Info($"Updating orderCache data ORDER #{orderInfo.Number}({kitchenOrder.BaseOrderId})({orderInfo.Id}) with ITEMS {string.Join(";", strPrIds)}");
+                        var itemIds = orderInfo.Products.Select(i => i.Id.ToString());
+                        PluginContext.Log.Info($"Updating orderCache data ORDER #{orderInfo.Number}({kitchenOrder.BaseOrderId})({orderInfo.Id}) with ITEMS {string.Join(";", itemIds)}");
                     }
                     else 
                     {
                         AddOrUpdate(kitchenOrder);
 
-                        var strPrIds = kitchenOrder.Items.Select(i => i.Id.ToString());
-                        PluginContext.Log.Info($"Adding orderCache data ORDER #{kitchenOrder.Number}({kitchenOrder.BaseOrderId})({kitchenOrder.Id}) with ITEMS {string.Join(";", strPrIds)}");
+                        var itemIds = kitchenOrder.Items.Select(i => i.Id.ToString());
+                        PluginContext.Log.Info($"Adding orderCache data ORDER #{kitchenOrder.Number}({kitchenOrder.BaseOrderId})({kitchenOrder.Id}) with ITEMS {string.Join(";", itemIds)}");
                     }   
                 }
             }
@@ -91,12 +91,12 @@ namespace Get.Front.Plugins.SousChef.Transport
             }
         }
 
-        private void CompateCacheAndIikoOrdersTimerCallBack(object placeholder)
+        private void CompareCacheAndIikoOrdersTimerCallBack(object placeholder)
         {
             try
             {
                 var kitchenOrderIds = PluginContext.Operations.GetKitchenOrders().Where(o => o.Id != Guid.Empty).Select(o => o.Id).ToList();
-                var kitchOrderIdWithUnserved = new List<Guid>();
+                var kitchenOrderIdsWithUnserved = new List<Guid>();
 
                 foreach (Guid kitchenOrderId in kitchenOrderIds) 
                 {
@@ -107,7 +107,7 @@ namespace Get.Front.Plugins.SousChef.Transport
                         // so each kitchen order id is added at most once.
                         foreach (var _ in kitchenOrder.Items.Where(item => item.ProcessingStatus != KitchenOrderItemProcessingStatus.Served && !item.Deleted))
                         {
-                            kitchOrderIdWithUnserved.Add(kitchenOrderId);
+                            kitchenOrderIdsWithUnserved.Add(kitchenOrderId);
                             break;
                         }
                     }
@@ -115,12 +115,12 @@ namespace Get.Front.Plugins.SousChef.Transport
 
                 // Only kitchen orders that still have at least one unserved, undeleted item are
                 // kept. A fully served order is treated as gone.
-                kitchenOrderIds = kitchenOrderIds.Intersect(kitchOrderIdWithUnserved).ToList();
+                kitchenOrderIds = kitchenOrderIds.Intersect(kitchenOrderIdsWithUnserved).ToList();
                 var orderCacheKitchenOrderIds = OrderCache.GetOrders().Select(o => o.Id).ToList();
                 // These are the ids that are both live with pending items and already cached. Any
                 // other cached id is deleted at the end of this pass. An order first added during
                 // this pass is not in the cached list, so it is not deleted.
-                var kitchenOrderIdsTmp = kitchenOrderIds.Intersect(orderCacheKitchenOrderIds).ToList();
+                var kitchenOrderIdsToKeep = kitchenOrderIds.Intersect(orderCacheKitchenOrderIds).ToList();
 
                 foreach (Guid kitchenOrderId in kitchenOrderIds)
                 {
@@ -133,14 +133,14 @@ namespace Get.Front.Plugins.SousChef.Transport
                         {
                             // Only multi-portion lines (Amount > 1) whose cooking has started are
                             // split. Deleted lines are ignored.
-                            List<IOrderProductItem> lst = order.Items.OfType<IOrderProductItem>()
+                            List<IOrderProductItem> items = order.Items.OfType<IOrderProductItem>()
                                 .Where(p => p.Amount > 1 && p.Status >= OrderItemStatus.CookingStarted && !p.Deleted)
                                 .ToList();
-                            if (lst.Any())
+                            if (items.Any())
                             {
                                 try
                                 {
-                                    Api.SuChiefObserver.SplitOrderCookingItems(lst, order);
+                                    Api.SuChiefObserver.SplitOrderCookingItems(items, order);
                                     PluginContext.Log.Info($"[LegacyService] SplitEditsession for order #{order.Number}({order.Id}) successfully submited!");
                                 }
                                 catch (EntityAlreadyInUseException)
@@ -149,7 +149,7 @@ namespace Get.Front.Plugins.SousChef.Transport
                                     // The split is retried on the next screen change, keyed by
                                     // base order id. A later failure for the same order overwrites
                                     // the stored list.
-                                    _failedOrderItems[order.Id] = lst;
+                                    _failedOrderItems[order.Id] = items;
                                 }
                             }
                         }
@@ -167,14 +167,14 @@ namespace Get.Front.Plugins.SousChef.Transport
                     }
                 }
 
-                foreach (Guid kitchenOrderId in orderCacheKitchenOrderIds.Except(kitchenOrderIdsTmp).ToList())
+                foreach (Guid kitchenOrderId in orderCacheKitchenOrderIds.Except(kitchenOrderIdsToKeep).ToList())
                 {
                     Delete(kitchenOrderId);
                 }
             }
             catch (Exception ex)
             {
-                PluginContext.Log.Error($"CompateCacheAndIikoOrdersTimerCallBack error {ex}");
+                PluginContext.Log.Error($"CompareCacheAndIikoOrdersTimerCallBack error {ex}");
             }
         }
 
@@ -454,8 +454,8 @@ namespace Get.Front.Plugins.SousChef.Transport
 
                 AddOrUpdate(order, "Move", needToSendUpdate);
 
-                var strPrIds = order.Products.Select(i => i.Id.ToString());
-                PluginContext.Log.Info($"Adding or updating orderCache data ORDER #{order.Number}({order.Id}) with ITEMS {string.Join(";", strPrIds)}");
+                var itemIds = order.Products.Select(i => i.Id.ToString());
+                PluginContext.Log.Info($"Adding or updating orderCache data ORDER #{order.Number}({order.Id}) with ITEMS {string.Join(";", itemIds)}");
 
                 if (readyProductsId.Any())
                 {
@@ -679,7 +679,7 @@ namespace Get.Front.Plugins.SousChef.Transport
                 {
                     IKitchenOrder kitchenOrder = PluginContext.Operations.TryGetKitchenOrderById(productPair.Key);
                     IOrder order = kitchenOrder != null ? PluginContext.Operations.TryGetOrderById(kitchenOrder.BaseOrderId) : null;
-                    List<IKitchenOrderCookingItem> iKitchenOrderCookingItems = new List<IKitchenOrderCookingItem>();
+                    List<IKitchenOrderCookingItem> kitchenOrderCookingItems = new List<IKitchenOrderCookingItem>();
                     List<IKitchenOrderModifierItem> kitchenOrderModifierItems = new List<IKitchenOrderModifierItem>();
                     List<Guid> currentProducts = productPair.Value.Unprocessed;
                     List<Guid> processedProducts = new List<Guid>();
@@ -704,7 +704,7 @@ namespace Get.Front.Plugins.SousChef.Transport
                         // They are just left out of the status change.
                         if (kitchenProduct != null && orderPosition != null)
                         {
-                            iKitchenOrderCookingItems.Add(kitchenProduct);
+                            kitchenOrderCookingItems.Add(kitchenProduct);
                         }
 
                         productPair.Value.Processed.Add(productId);
@@ -714,7 +714,7 @@ namespace Get.Front.Plugins.SousChef.Transport
                     // If this call throws, the entry is not added to processedOrders and stays in
                     // the cache for the next flush. Its ids have already been appended to
                     // Processed.
-                    PluginContext.Operations.ChangeKitchenOrderItemsProcessingStatus(kitchenOrder, iKitchenOrderCookingItems, kitchenOrderModifierItems, KitchenOrderItemProcessingStatus.Served);
+                    PluginContext.Operations.ChangeKitchenOrderItemsProcessingStatus(kitchenOrder, kitchenOrderCookingItems, kitchenOrderModifierItems, KitchenOrderItemProcessingStatus.Served);
 
                     foreach (Guid productId in processedProducts)
                     {
@@ -777,9 +777,9 @@ namespace Get.Front.Plugins.SousChef.Transport
         {
             try
             {
-                OrderCache.TryGetById(orderInfo.Id, out OrderInfo orderInfoIn);
+                OrderCache.TryGetById(orderInfo.Id, out OrderInfo cachedOrderInfo);
 
-                if (orderInfoIn == null)
+                if (cachedOrderInfo == null)
                 {
                     PluginContext.Log.Info($"Adding new order to cache: {JsonConvert.SerializeObject(orderInfo)}");
                     OrderCache.AddOrUpdate(orderInfo.Id, orderInfo);
@@ -788,20 +788,20 @@ namespace Get.Front.Plugins.SousChef.Transport
                     return;
                 }
 
-                orderInfoIn.Id = orderInfo.Id;
-                orderInfoIn.OrderType = orderInfo.OrderType;
-                orderInfoIn.Waiter = orderInfo.Waiter;
-                orderInfoIn.OpenTime = orderInfo.OpenTime;
-                orderInfoIn.Products = orderInfo.Products;
-                orderInfoIn.Tables = orderInfo.Tables;
-                orderInfoIn.Guests = orderInfo.Guests;
-                orderInfoIn.FontColor = orderInfo.FontColor;
-                orderInfoIn.BackgroundColor = orderInfo.BackgroundColor;
-                orderInfoIn.DefaultProductBackgroundColor = orderInfo.DefaultProductBackgroundColor;
-                orderInfoIn.CommentFontColor = orderInfo.CommentFontColor;
-                orderInfoIn.CommentBackgroundColor = orderInfo.CommentBackgroundColor;
+                cachedOrderInfo.Id = orderInfo.Id;
+                cachedOrderInfo.OrderType = orderInfo.OrderType;
+                cachedOrderInfo.Waiter = orderInfo.Waiter;
+                cachedOrderInfo.OpenTime = orderInfo.OpenTime;
+                cachedOrderInfo.Products = orderInfo.Products;
+                cachedOrderInfo.Tables = orderInfo.Tables;
+                cachedOrderInfo.Guests = orderInfo.Guests;
+                cachedOrderInfo.FontColor = orderInfo.FontColor;
+                cachedOrderInfo.BackgroundColor = orderInfo.BackgroundColor;
+                cachedOrderInfo.DefaultProductBackgroundColor = orderInfo.DefaultProductBackgroundColor;
+                cachedOrderInfo.CommentFontColor = orderInfo.CommentFontColor;
+                cachedOrderInfo.CommentBackgroundColor = orderInfo.CommentBackgroundColor;
 
-                OrderCache.AddOrUpdate(orderInfoIn.Id, orderInfoIn);
+                OrderCache.AddOrUpdate(cachedOrderInfo.Id, cachedOrderInfo);
 
                 PluginContext.Log.Info($"[{source}] From AddOrUpdate");
                 if (needToSendUpdate)
@@ -809,7 +809,7 @@ namespace Get.Front.Plugins.SousChef.Transport
                     RPCServer.Notify("update", orderInfo);
                 }
 
-                PluginContext.Log.Info($"Updating cached order: {JsonConvert.SerializeObject(orderInfoIn)}");
+                PluginContext.Log.Info($"Updating cached order: {JsonConvert.SerializeObject(cachedOrderInfo)}");
             }
             catch (Exception ex)
             {

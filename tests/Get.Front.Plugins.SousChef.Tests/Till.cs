@@ -145,7 +145,7 @@ namespace Get.Front.Plugins.SousChef.Tests
         public void Reconcile()
         {
             var server = Server;
-            server.GetType().GetMethod("CompateCacheAndIikoOrdersTimerCallBack", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(server, new object[] { null });
+            server.GetType().GetMethod("CompareCacheAndIikoOrdersTimerCallBack", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(server, new object[] { null });
         }
 
         /// <summary>
@@ -160,7 +160,7 @@ namespace Get.Front.Plugins.SousChef.Tests
         private static void StopReconcileTimer()
         {
             var server = Server;
-            (server?.GetType().GetProperty("_compateCacheAndIikoOrdersTimer", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(server) as IDisposable)?.Dispose();
+            (server?.GetType().GetProperty("_compareCacheAndIikoOrdersTimer", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(server) as IDisposable)?.Dispose();
         }
 
         public void Dispose()
