@@ -177,8 +177,8 @@ namespace Get.Back.Plugins.SousChef.MenuItems.SousChefSettings
 
         public void RemoveSubStatus(string parentName, string name)
         {
-            List<SubStatusRecord> protoelements = Statuses.FirstOrDefault(par => par.Name == parentName).SubStatuses;
-            protoelements.Remove(protoelements.FirstOrDefault(i => i.Name == name));
+            List<SubStatusRecord> subStatuses = Statuses.FirstOrDefault(par => par.Name == parentName).SubStatuses;
+            subStatuses.Remove(subStatuses.FirstOrDefault(i => i.Name == name));
         }
 
         /// <summary>

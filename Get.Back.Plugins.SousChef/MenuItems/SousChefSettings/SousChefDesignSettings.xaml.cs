@@ -151,8 +151,8 @@ namespace Get.Back.Plugins.SousChef.MenuItems.SousChefSettings
 
             // The keys are copied to a list first, because RemoveOrderType and UpdateOrderType
             // change _currentOrderTypes during the loop.
-            var lisr = _currentOrderTypes.Keys.ToList();
-            foreach (var orderTypeId in lisr)
+            var orderTypeIds = _currentOrderTypes.Keys.ToList();
+            foreach (var orderTypeId in orderTypeIds)
             {
                 var orderType = _orderTypes.FirstOrDefault(c => c.Id == orderTypeId);
                 if (orderType == null)

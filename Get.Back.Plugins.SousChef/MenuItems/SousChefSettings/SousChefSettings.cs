@@ -52,7 +52,7 @@ namespace Get.Back.Plugins.SousChef.MenuItems.SousChefSettings
         {
             try
             {
-                var colorSettings = JsonConvert.SerializeObject(objectSettings);
+                var rawData = JsonConvert.SerializeObject(objectSettings);
                 var uri = GeneralSettings.StorageUrl;
                 var method = "POST";
 
@@ -60,7 +60,7 @@ namespace Get.Back.Plugins.SousChef.MenuItems.SousChefSettings
                 {
                     ["org"] = companyId,
                     ["data_type"] = settingName,
-                    ["raw_data"] = colorSettings
+                    ["raw_data"] = rawData
                 };
 
                 var response = ApiRequest(new Uri(uri), method, parameters);
@@ -88,7 +88,7 @@ namespace Get.Back.Plugins.SousChef.MenuItems.SousChefSettings
             return false;
         }
 
-        private static HttpResponseMessage ApiRequest(Uri uriWithQuerry, string method, object parameters = null)
+        private static HttpResponseMessage ApiRequest(Uri uriWithQuery, string method, object parameters = null)
         {
             // These are process-wide ServicePointManager settings, reset on every request, and
             // they affect all other HTTP traffic in the process.
@@ -111,8 +111,8 @@ namespace Get.Back.Plugins.SousChef.MenuItems.SousChefSettings
             {
                 return method switch
                 {
-                    "POST" => _httpClient.PostAsync(uriWithQuerry.OriginalString, content).Result,
-                    _ => _httpClient.GetAsync(uriWithQuerry).Result,
+                    "POST" => _httpClient.PostAsync(uriWithQuery.OriginalString, content).Result,
+                    _ => _httpClient.GetAsync(uriWithQuery).Result,
                 };
             }
             catch (AggregateException aggregateException) when (aggregateException.InnerException is HttpRequestException requestException)

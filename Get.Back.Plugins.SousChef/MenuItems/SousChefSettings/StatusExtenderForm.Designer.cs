@@ -29,7 +29,7 @@ namespace Get.Back.Plugins.SousChef.MenuItems.SousChefSettings
 
         private IStatusRecord _currStatus;
 
-        private bool _savedChecedChanged = false;
+        private bool _savedCheckedChanged = false;
         private bool _changeLocker = false;
         private int _numberCounter;
 
@@ -117,7 +117,7 @@ namespace Get.Back.Plugins.SousChef.MenuItems.SousChefSettings
         #region Handling
         private void CategoriesListBox_ItemCheck(object sender, ItemCheckEventArgs e)
         {
-            _savedChecedChanged = true;
+            _savedCheckedChanged = true;
         }
         private void SaveButton_Click(object s, EventArgs a) 
         {
@@ -215,7 +215,7 @@ namespace Get.Back.Plugins.SousChef.MenuItems.SousChefSettings
                     _statuses.AddCategories(_currStatus.Id, (_currStatus as StatusRecord).Categories);
 
 
-                    _savedChecedChanged = false;
+                    _savedCheckedChanged = false;
                     flag = true;
                 }
                 else

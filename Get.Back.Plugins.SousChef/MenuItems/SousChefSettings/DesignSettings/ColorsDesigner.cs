@@ -53,12 +53,12 @@ namespace Get.Back.Plugins.SousChef.MenuItems.SousChefSettings.DesignSettings
         /// <summary>
         /// Метод сохраняет пользовательские цвета при добавление новых типов заказов
         /// </summary>
-        private void CheckAndAddNewOrderTypes(List<ColorRecord> bufferList)
+        private void CheckAndAddNewOrderTypes(List<ColorRecord> defaultColors)
         {
-            foreach (var item in bufferList)
+            foreach (var item in defaultColors)
             {
-                var list = _colorsForOrderTypes.FirstOrDefault(c => c.OrderTypeId == item.OrderTypeId);
-                if (list == null)
+                var colorRecord = _colorsForOrderTypes.FirstOrDefault(c => c.OrderTypeId == item.OrderTypeId);
+                if (colorRecord == null)
                 {
                     AddOrUpdateColor(item);
                 }
@@ -68,18 +68,18 @@ namespace Get.Back.Plugins.SousChef.MenuItems.SousChefSettings.DesignSettings
         /// <summary>
         /// Метод сохраняет пользовательские цвета при удалении типов заказов
         /// </summary>
-        private void CheckAndDeleteOldOrderTypes(List<ColorRecord> bufferList)
+        private void CheckAndDeleteOldOrderTypes(List<ColorRecord> defaultColors)
         {
             var bufferSettings = new List<ColorRecord>();
             // This iterates over a copy because RemoveColor changes _colorsForOrderTypes during
             // the loop.
             _colorsForOrderTypes.ForEach(c => bufferSettings.Add(c));
-            if (_colorsForOrderTypes.Count != bufferList.Count)
+            if (_colorsForOrderTypes.Count != defaultColors.Count)
             {
                 foreach (var item in bufferSettings)
                 {
-                    var list = bufferList.FirstOrDefault(c => c.OrderTypeId == item.OrderTypeId);
-                    if (list == null)
+                    var colorRecord = defaultColors.FirstOrDefault(c => c.OrderTypeId == item.OrderTypeId);
+                    if (colorRecord == null)
                     {
                         RemoveColor(item);
                     }
