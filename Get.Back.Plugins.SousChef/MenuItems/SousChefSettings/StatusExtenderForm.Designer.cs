@@ -123,14 +123,11 @@ namespace Get.Back.Plugins.SousChef.MenuItems.SousChefSettings
         {
                 if (_savedState) return;
 
-                bool flag = false;
                 try
                 {
                     CheckAndSave();
 
-                    flag = SaveSettings();
-
-                    _savedState = flag;
+                    _savedState = SaveSettings();
                 }
                 catch(Exception ex)
                 {
@@ -209,7 +206,7 @@ namespace Get.Back.Plugins.SousChef.MenuItems.SousChefSettings
                     (_currStatus as StatusRecord).Categories.Clear();
                     foreach (var cat in checkedItems)
                     {
-                        (_currStatus as StatusRecord).Categories.Add(_categories.First(c => (c.Name as object).ToString() == cat.ToString()).Id);
+                        (_currStatus as StatusRecord).Categories.Add(_categories.First(c => c.Name.ToString() == cat.ToString()).Id);
                     }
 
                     _statuses.AddCategories(_currStatus.Id, (_currStatus as StatusRecord).Categories);
@@ -358,7 +355,6 @@ namespace Get.Back.Plugins.SousChef.MenuItems.SousChefSettings
             try
             {
 
-                int tempNumber;
                 TreeNodeCollection currentNodes;
                 TreeNode createdNode;
                 if (StatusesTreeView.SelectedNode == null)
@@ -369,8 +365,7 @@ namespace Get.Back.Plugins.SousChef.MenuItems.SousChefSettings
 
                     _statuses.AddStatus("NewStatus" + _numberCounter, _numberCounter);
 
-                    tempNumber = _numberCounter;
-                    createdNode = new TreeNode("NewStatus" + tempNumber);
+                    createdNode = new TreeNode("NewStatus" + _numberCounter);
                     currentNodes.Add(createdNode);
 
                 }
@@ -395,9 +390,7 @@ namespace Get.Back.Plugins.SousChef.MenuItems.SousChefSettings
 
                     _statuses.AddSubStatus(StatusesTreeView.SelectedNode.Text, "NewSubStatus" + max, max);
 
-                    tempNumber = max;
-
-                    createdNode = new TreeNode("NewSubStatus" + tempNumber);
+                    createdNode = new TreeNode("NewSubStatus" + max);
                     currentNodes.Add(createdNode);
                 }
                 else
