@@ -15,7 +15,7 @@ namespace Get.Front.Plugins.SousChef.Api
       // The constructor replaces the shared static client, disposing the one it replaces, so
       // Request fails with a null client until one ApiClient has been created.
       _httpClient?.Dispose();
-      _httpClient = new HttpClient((HttpMessageHandler) new HttpClientHandler());
+      _httpClient = new HttpClient(new HttpClientHandler());
     }
 
     public static HttpResponseMessage Request(Uri uriWithQuery, string method, object parameters = null)
@@ -24,24 +24,21 @@ namespace Get.Front.Plugins.SousChef.Api
       // all HTTP traffic in the process.
       ServicePointManager.Expect100Continue = true;
       ServicePointManager.SecurityProtocol = SecurityProtocolType.SystemDefault;
-      StringContent stringContent = (StringContent) null;
+      StringContent stringContent = null;
       // A null parameter serializes to the text "null", so a body is always created.
       string parametersJson = JsonConvert.SerializeObject(parameters);
       if (parametersJson != null)
         stringContent = new StringContent(parametersJson, Encoding.UTF8, "application/json");
       // Any method other than "POST" is sent as GET.
-      if (!(method == "POST"))
+      if (method != "POST")
         return _httpClient.GetAsync(uriWithQuery).Result;
       
-      return _httpClient.PostAsync(uriWithQuery.OriginalString, (HttpContent) stringContent).Result;
+      return _httpClient.PostAsync(uriWithQuery.OriginalString, stringContent).Result;
     }
 
     public void Dispose()
     {
-      HttpClient httpClient = _httpClient;
-      if (httpClient == null)
-        return;
-      httpClient.Dispose();
+      _httpClient?.Dispose();
     }
   }
 }

@@ -138,7 +138,7 @@ namespace Get.Front.Plugins.SousChef.Api
                 if (orderInfo.Comment == currOrderInfo.Comment && orderInfo.Guests == currOrderInfo.Guests &&
                     orderInfo.Id == currOrderInfo.Id && orderInfo.Number == currOrderInfo.Number &&
                     orderInfo.OpenTime == currOrderInfo.OpenTime && orderInfo.OrderType == currOrderInfo.OrderType && OrderInfo.ProductsEquals(orderInfo.Products, currOrderInfo.Products)
-                    && orderInfo.Tables.All(t => currOrderInfo.Tables.FirstOrDefault((Table st) => st.Number == t.Number) != null) && orderInfo.Waiter == currOrderInfo.Waiter)
+                    && orderInfo.Tables.All(t => currOrderInfo.Tables.FirstOrDefault(st => st.Number == t.Number) != null) && orderInfo.Waiter == currOrderInfo.Waiter)
                 {
                     PluginContext.Log.Warn($"Cache not updated. Order #{orderInfo.Number}({orderInfo.Id}) NOT changed, return.");
                     return;

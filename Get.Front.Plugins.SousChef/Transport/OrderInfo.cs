@@ -5,6 +5,8 @@ using Get.Front.Plugins.SousChef.Properties;
 using Get.Front.Plugins.SousChef.Services;
 using Newtonsoft.Json;
 using Resto.Front.Api;
+using Resto.Front.Api.Data.Kitchen;
+using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Organization.Sections;
 
 namespace Get.Front.Plugins.SousChef.Transport
@@ -48,8 +50,7 @@ namespace Get.Front.Plugins.SousChef.Transport
 				if (!string.Equals(_comment, value))
 				{
 					_comment = value;
-					OrderInfoChangedEventArgs orderInfoChangedEventArgs = new OrderInfoChangedEventArgs(this);
-					this.OrderInfoChanged?.Invoke(this, orderInfoChangedEventArgs);
+					this.OrderInfoChanged?.Invoke(this, new OrderInfoChangedEventArgs(this));
 					PluginContext.Log.Info($"Comment for order #{Number}({Id}) changed.");
 				}
 			}
@@ -72,8 +73,7 @@ namespace Get.Front.Plugins.SousChef.Transport
 				if (!string.Equals(_waiter, value))
 				{
 					_waiter = value;
-					OrderInfoChangedEventArgs orderInfoChangedEventArgs = new OrderInfoChangedEventArgs(this);
-					this.OrderInfoChanged?.Invoke(this, orderInfoChangedEventArgs);
+					this.OrderInfoChanged?.Invoke(this, new OrderInfoChangedEventArgs(this));
 					PluginContext.Log.Info($"Waiter for order #{Number}({Id}) changed.");
 				}
 			}
@@ -87,7 +87,7 @@ namespace Get.Front.Plugins.SousChef.Transport
 			}
 			set
 			{
-				if (!(_type != value))
+				if (_type == value)
 				{
 					return;
 				}
@@ -109,8 +109,7 @@ namespace Get.Front.Plugins.SousChef.Transport
 				if (_guests != value)
 				{
 					_guests = value;
-					OrderInfoChangedEventArgs orderInfoChangedEventArgs = new OrderInfoChangedEventArgs(this);
-					this.OrderInfoChanged?.Invoke(this, orderInfoChangedEventArgs);
+					this.OrderInfoChanged?.Invoke(this, new OrderInfoChangedEventArgs(this));
 					PluginContext.Log.Info($"Guests for order #{Number}({Id}) changed.");
 				}
 			}
@@ -130,8 +129,8 @@ namespace Get.Front.Plugins.SousChef.Transport
 				{
 					// Differences are checked in both directions with ProductComparer. If neither
 					// side has anything extra, the new array is ignored and no event fires.
-					Product[] removedProducts = _products.Except(value, (IEqualityComparer<Product>)new ProductComparer()).ToArray();
-					if (!value.Except(_products, (IEqualityComparer<Product>)new ProductComparer()).ToArray().Any() && !removedProducts.Any())
+					Product[] removedProducts = _products.Except(value, new ProductComparer()).ToArray();
+					if (!value.Except(_products, new ProductComparer()).ToArray().Any() && !removedProducts.Any())
 					{
 						return;
 					}
@@ -142,8 +141,7 @@ namespace Get.Front.Plugins.SousChef.Transport
 					return;
 				}
 				_products = value;
-				OrderInfoChangedEventArgs orderInfoChangedEventArgs = new OrderInfoChangedEventArgs(this);
-				this.OrderInfoChanged?.Invoke(this, orderInfoChangedEventArgs);
+				this.OrderInfoChanged?.Invoke(this, new OrderInfoChangedEventArgs(this));
 				PluginContext.Log.Info($"Products for order #{Number}({Id}) changed.");
 			}
 		}
@@ -158,13 +156,12 @@ namespace Get.Front.Plugins.SousChef.Transport
 			{
 				// The tables are replaced only when the symmetric difference under TableComparer
 				// is non-empty.
-				if (_tables.Except(value, (IEqualityComparer<Table>)new TableComparer()).ToArray().Union(value.Except(_tables, (IEqualityComparer<Table>)new TableComparer()).ToArray())
+				if (_tables.Except(value, new TableComparer()).ToArray().Union(value.Except(_tables, new TableComparer()).ToArray())
 					.ToArray()
 					.Any())
 				{
 					_tables = value;
-					OrderInfoChangedEventArgs orderInfoChangedEventArgs = new OrderInfoChangedEventArgs(this);
-					this.OrderInfoChanged?.Invoke(this, orderInfoChangedEventArgs);
+					this.OrderInfoChanged?.Invoke(this, new OrderInfoChangedEventArgs(this));
 					PluginContext.Log.Info($"Tables for order #{Number}({Id}) changed.");
 				}
 			}
@@ -191,13 +188,13 @@ namespace Get.Front.Plugins.SousChef.Transport
 		/// already on it keep their chosen cooking status, so a refresh does not reset the display.
 		/// itemsToExclude holds order item Ids.
 		/// </summary>
-		public OrderInfo(Resto.Front.Api.Data.Kitchen.IKitchenOrder kitchenOrder, string source, OrderInfo currentInfo = null, List<Guid> itemsToExclude = null)
+		public OrderInfo(IKitchenOrder kitchenOrder, string source, OrderInfo currentInfo = null, List<Guid> itemsToExclude = null)
 		{
 			_modifierSeparator = Settings.Default.checkModifireseparator;
 			try
 			{
 				itemsToExclude = itemsToExclude ?? new List<Guid>();
-				Resto.Front.Api.Data.Orders.IOrder order = PluginContext.Operations.TryGetOrderById(kitchenOrder.BaseOrderId);
+				IOrder order = PluginContext.Operations.TryGetOrderById(kitchenOrder.BaseOrderId);
 				// If the order cannot be found, the object is left mostly unset and never
 				// subscribes to WServer.NotifyUpdate, so later changes to it are not sent.
 				if (order == null)
@@ -212,11 +209,11 @@ namespace Get.Front.Plugins.SousChef.Transport
 				CommentFontColor = ColorsPalleteOrderTypes.GetColorsByOrderTypeIdOrDefault(OrderType)?.CommentFontColor;
 				CommentBackgroundColor = ColorsPalleteOrderTypes.GetColorsByOrderTypeIdOrDefault(OrderType)?.CommentBackgroundColor;
 				DefaultProductBackgroundColor = ColorsPalleteOrderTypes.GetColorsByOrderTypeIdOrDefault(OrderType)?.DefaultProductBackgroundColor;
-				if (order is Resto.Front.Api.Data.Orders.IDeliveryOrder)
+				if (order is IDeliveryOrder)
 				{
 					// The constructor writes backing fields, not properties, so no change event or
 					// log line fires while the object is being built.
-					_comment = (order as Resto.Front.Api.Data.Orders.IDeliveryOrder).Comment;
+					_comment = (order as IDeliveryOrder).Comment;
 					_waiter = "Доставка";
 				}
 				else
@@ -230,27 +227,27 @@ namespace Get.Front.Plugins.SousChef.Transport
 				_guests = order.EstimatedGuestsCount;
 				// Only items with a non-negative processing status that are neither served nor
 				// deleted reach the display.
-				List<Resto.Front.Api.Data.Kitchen.IKitchenOrderCookingItem> kitchenProducts = kitchenOrder.Items.Where((Resto.Front.Api.Data.Kitchen.IKitchenOrderCookingItem p) => (int)p.ProcessingStatus >= 0 && p.ProcessingStatus != Resto.Front.Api.Data.Kitchen.KitchenOrderItemProcessingStatus.Served && !p.Deleted).ToList();
+				List<IKitchenOrderCookingItem> kitchenProducts = kitchenOrder.Items.Where(p => (int)p.ProcessingStatus >= 0 && p.ProcessingStatus != KitchenOrderItemProcessingStatus.Served && !p.Deleted).ToList();
 				if (kitchenProducts.Count != kitchenOrder.Items.Count)
 				{
 					PluginContext.Log.Warn("Kitchen order products Ids without correct status: " + string.Join("; ", from x in kitchenOrder.Items
-						where !kitchenProducts.Any((Resto.Front.Api.Data.Kitchen.IKitchenOrderCookingItem y) => y.Id == x.Id)
+						where !kitchenProducts.Any(y => y.Id == x.Id)
 						select x.BaseOrderItemId));
 				}
 				// Order items are matched to kitchen items through BaseOrderItemId, and so is the
 				// exclusion.
-				List<Resto.Front.Api.Data.Orders.IOrderProductItem> orderProducts = (from p in order.Items.OfType<Resto.Front.Api.Data.Orders.IOrderProductItem>()
-					where kitchenProducts.Any((Resto.Front.Api.Data.Kitchen.IKitchenOrderCookingItem kp) => kp.BaseOrderItemId == p.Id && !itemsToExclude.Contains(kp.BaseOrderItemId))
+				List<IOrderProductItem> orderProducts = (from p in order.Items.OfType<IOrderProductItem>()
+					where kitchenProducts.Any(kp => kp.BaseOrderItemId == p.Id && !itemsToExclude.Contains(kp.BaseOrderItemId))
 					select p).ToList();
 				if (kitchenProducts.Count != orderProducts.Count)
 				{
 					PluginContext.Log.Warn("Kitchen order excluded products Ids to sent: " + string.Join("; ", from x in kitchenProducts
-						where !orderProducts.Any((Resto.Front.Api.Data.Orders.IOrderProductItem y) => y.Id == x.BaseOrderItemId)
+						where !orderProducts.Any(y => y.Id == x.BaseOrderItemId)
 						select x.BaseOrderItemId));
 				}
 				List<Product> products = ConstructProductList(orderProducts, currentInfo, source, kitchenOrder.OrderType?.Id);
 				List<Table> tables = new List<Table>();
-				foreach (Resto.Front.Api.Data.Organization.Sections.ITable table in order.Tables)
+				foreach (ITable table in order.Tables)
 				{
 					tables.Add(new Table
 					{
@@ -270,12 +267,12 @@ namespace Get.Front.Plugins.SousChef.Transport
 			}
 		}
 
-		private List<Product> ConstructProductList(List<Resto.Front.Api.Data.Orders.IOrderProductItem> orderProducts, OrderInfo currentOrder, string source, Guid? orderTypeId)
+		private List<Product> ConstructProductList(List<IOrderProductItem> orderProducts, OrderInfo currentOrder, string source, Guid? orderTypeId)
 		{
 			List<Product> products = new List<Product>();
 			try
 			{
-				foreach (Resto.Front.Api.Data.Orders.IOrderProductItem position in orderProducts)
+				foreach (IOrderProductItem position in orderProducts)
 				{
 					Product product = new Product
 					{
@@ -288,7 +285,7 @@ namespace Get.Front.Plugins.SousChef.Transport
 					};
 					// A product whose kitchen has no configured statuses is left off the display
 					// altogether, because it would have no status to show.
-					if (!product.Statuses.Any<Guid>())
+					if (!product.Statuses.Any())
 					{
 						PluginContext.Log.Warn($"Product without status {product.Name}({product.Id}) kitchen {((position.Kitchen == null) ? "is null" : $"{position.Kitchen.Name}({position.Kitchen.Id})")}: {JsonConvert.SerializeObject(product.Status)}");
 						continue;
@@ -304,49 +301,45 @@ namespace Get.Front.Plugins.SousChef.Transport
 						// On a refresh, the existing product object is reused by Id. This keeps
 						// its current Status. Only the amount and the modifiers are brought up to
 						// date.
-						Product existingProduct = currentOrder.Products.FirstOrDefault((Product p) => p.Id == position.Id);
+						Product existingProduct = currentOrder.Products.FirstOrDefault(p => p.Id == position.Id);
 						if (existingProduct != null)
 						{
 							if (existingProduct.Amount != position.Amount)
 							{
 								existingProduct.Amount = position.Amount;
 							}
-							using (IEnumerator<Resto.Front.Api.Data.Orders.IOrderModifierItem> modifiersEnumerator = position.AssignedModifiers.GetEnumerator())
+							foreach (IOrderModifierItem modifier in position.AssignedModifiers)
 							{
-								while (modifiersEnumerator.MoveNext())
+								// Modifiers are matched by name, so two modifiers with the
+								// same product name share one entry.
+								Modifier existingModifier = existingProduct.Modifiers.FirstOrDefault(x => x.Name == modifier.Product.Name);
+								if (existingModifier != null)
 								{
-									Resto.Front.Api.Data.Orders.IOrderModifierItem modifier = modifiersEnumerator.Current;
-									// Modifiers are matched by name, so two modifiers with the
-									// same product name share one entry.
-									Modifier existingModifier = existingProduct.Modifiers.FirstOrDefault((Modifier x) => x.Name == modifier.Product.Name);
-									if (existingModifier != null)
-									{
-										// The amount always ends up equal to the position's
-										// current amount.
-										existingModifier.Amount = ((existingModifier.Amount != modifier.Amount) ? modifier.Amount : existingModifier.Amount);
-										continue;
-									}
-									// ToArgb() & 0xFFFFFF drops the alpha byte, and X6 pads to six
-									// hex digits, e.g. 0xFF336699 becomes "#336699". Without a
-									// product colour, the palette for the order type is used.
-									string modifierFontColor = (modifier.Product.FontColor.HasValue ? $"#{modifier.Product.FontColor.Value.ToArgb() & 0xFFFFFF:X6}" : ColorsPalleteOrderTypes.GetColorsByOrderTypeIdOrDefault(orderTypeId)?.ModifierFontColor);
-									string modifierBackgroundColor = (modifier.Product.BackgroundColor.HasValue ? $"#{modifier.Product.BackgroundColor.Value.ToArgb() & 0xFFFFFF:X6}" : ColorsPalleteOrderTypes.GetColorsByOrderTypeIdOrDefault(orderTypeId)?.ModifierBackgroundColor);
-									if (Settings.Default.advancedLogging)
-									{
-										PluginContext.Log.Info("Colors modifier '" + modifier.Product.Name + "':\nFontColor:" + modifierFontColor + "\nBackgroundColor:" + modifierBackgroundColor);
-									}
-									Modifier newModifier = new Modifier
-									{
-										Name = modifier.Product.Name,
-										Amount = modifier.Amount,
-										FontColor = modifierFontColor,
-										BackgroundColor = modifierBackgroundColor,
-										AllowHiding = modifier.Product.Name.Contains(_modifierSeparator)
-									};
-									existingProduct.Modifiers.Add(newModifier);
+									// The amount always ends up equal to the position's
+									// current amount.
+									existingModifier.Amount = ((existingModifier.Amount != modifier.Amount) ? modifier.Amount : existingModifier.Amount);
+									continue;
 								}
+								// ToArgb() & 0xFFFFFF drops the alpha byte, and X6 pads to six
+								// hex digits, e.g. 0xFF336699 becomes "#336699". Without a
+								// product colour, the palette for the order type is used.
+								string modifierFontColor = (modifier.Product.FontColor.HasValue ? $"#{modifier.Product.FontColor.Value.ToArgb() & 0xFFFFFF:X6}" : ColorsPalleteOrderTypes.GetColorsByOrderTypeIdOrDefault(orderTypeId)?.ModifierFontColor);
+								string modifierBackgroundColor = (modifier.Product.BackgroundColor.HasValue ? $"#{modifier.Product.BackgroundColor.Value.ToArgb() & 0xFFFFFF:X6}" : ColorsPalleteOrderTypes.GetColorsByOrderTypeIdOrDefault(orderTypeId)?.ModifierBackgroundColor);
+								if (Settings.Default.advancedLogging)
+								{
+									PluginContext.Log.Info("Colors modifier '" + modifier.Product.Name + "':\nFontColor:" + modifierFontColor + "\nBackgroundColor:" + modifierBackgroundColor);
+								}
+								Modifier newModifier = new Modifier
+								{
+									Name = modifier.Product.Name,
+									Amount = modifier.Amount,
+									FontColor = modifierFontColor,
+									BackgroundColor = modifierBackgroundColor,
+									AllowHiding = modifier.Product.Name.Contains(_modifierSeparator)
+								};
+								existingProduct.Modifiers.Add(newModifier);
 							}
-							existingProduct.Modifiers.RemoveAll((Modifier x) => !position.AssignedModifiers.Any((Resto.Front.Api.Data.Orders.IOrderModifierItem m) => m.Product.Name == x.Name));
+							existingProduct.Modifiers.RemoveAll(x => !position.AssignedModifiers.Any(m => m.Product.Name == x.Name));
 							products.Add(existingProduct);
 							continue;
 						}
@@ -369,7 +362,7 @@ namespace Get.Front.Plugins.SousChef.Transport
 					product.CommentFontColor = ColorsPalleteOrderTypes.GetColorsByOrderTypeIdOrDefault(orderTypeId)?.ProductCommentFontColor;
 					product.CommentBackgroundColor = ColorsPalleteOrderTypes.GetColorsByOrderTypeIdOrDefault(orderTypeId)?.ProductCommentBackgroundColor;
 					List<Modifier> modifiers = new List<Modifier>();
-					foreach (Resto.Front.Api.Data.Orders.IOrderModifierItem assignedModifier in position.AssignedModifiers)
+					foreach (IOrderModifierItem assignedModifier in position.AssignedModifiers)
 					{
 						string assignedFontColor = (assignedModifier.Product.FontColor.HasValue ? $"#{assignedModifier.Product.FontColor.Value.ToArgb() & 0xFFFFFF:X6}" : ColorsPalleteOrderTypes.GetColorsByOrderTypeIdOrDefault(orderTypeId)?.ModifierFontColor);
 						string assignedBackgroundColor = (assignedModifier.Product.BackgroundColor.HasValue ? $"#{assignedModifier.Product.BackgroundColor.Value.ToArgb() & 0xFFFFFF:X6}" : ColorsPalleteOrderTypes.GetColorsByOrderTypeIdOrDefault(orderTypeId)?.ModifierBackgroundColor);
@@ -432,7 +425,7 @@ namespace Get.Front.Plugins.SousChef.Transport
 				// time and name. Its statuses must all be among the walked product's statuses.
 				// Each of its modifiers must match one of the walked product's modifiers on every
 				// field.
-				if (secondBuffer.FirstOrDefault((Product p) => p.Id == item.Id && p.IsDeleted == item.IsDeleted && p.Status == item.Status && p.Statuses.All((Guid s) => item.Statuses.Contains(s)) && p.Amount == item.Amount && p.BackgroundColor == item.BackgroundColor && p.Comment == item.Comment && p.CommentBackgroundColor == item.CommentBackgroundColor && p.CommentFontColor == item.CommentFontColor && p.CookingTime == item.CookingTime && p.Name == item.Name && p.Modifiers.All((Modifier firstMod) => item.Modifiers.FirstOrDefault((Modifier secondMod) => firstMod.AllowHiding == secondMod.AllowHiding && firstMod.BackgroundColor == secondMod.BackgroundColor && firstMod.FontColor == secondMod.FontColor && firstMod.Amount == secondMod.Amount && firstMod.Name == secondMod.Name) != null) && Product.StatusEquals(item, p)) == null)
+				if (secondBuffer.FirstOrDefault(p => p.Id == item.Id && p.IsDeleted == item.IsDeleted && p.Status == item.Status && p.Statuses.All(s => item.Statuses.Contains(s)) && p.Amount == item.Amount && p.BackgroundColor == item.BackgroundColor && p.Comment == item.Comment && p.CommentBackgroundColor == item.CommentBackgroundColor && p.CommentFontColor == item.CommentFontColor && p.CookingTime == item.CookingTime && p.Name == item.Name && p.Modifiers.All(firstMod => item.Modifiers.FirstOrDefault(secondMod => firstMod.AllowHiding == secondMod.AllowHiding && firstMod.BackgroundColor == secondMod.BackgroundColor && firstMod.FontColor == secondMod.FontColor && firstMod.Amount == secondMod.Amount && firstMod.Name == secondMod.Name) != null) && Product.StatusEquals(item, p)) == null)
 				{
 					allMatched = false;
 					break;
@@ -455,7 +448,7 @@ namespace Get.Front.Plugins.SousChef.Transport
 			List<Table> firstBuffer = (firstIsLonger ? first.ToList() : second);
 			List<Table> secondBuffer = (firstIsLonger ? second : first.ToList());
 			// Tables are compared by Number only.
-			return firstBuffer.All((Table ft) => secondBuffer.FirstOrDefault((Table st) => st.Number == ft.Number) != null);
+			return firstBuffer.All(ft => secondBuffer.FirstOrDefault(st => st.Number == ft.Number) != null);
 		}
 
 		public static bool ProductsEquals(Product[] first, Product[] second)
@@ -471,12 +464,12 @@ namespace Get.Front.Plugins.SousChef.Transport
 		public static bool StatusesChanged(Product[] products)
 		{
 			// True when at least one product reports a changed status. An empty array gives false.
-			return !products.All((Product p) => !Product.StatusChanged(p));
+			return !products.All(p => !Product.StatusChanged(p));
 		}
 
 		public static bool StatusesChanged(List<Product> products)
 		{
-			return !products.All((Product p) => !Product.StatusChanged(p));
+			return !products.All(p => !Product.StatusChanged(p));
 		}
 	}
 }

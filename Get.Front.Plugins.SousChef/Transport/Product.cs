@@ -165,7 +165,7 @@ namespace Get.Front.Plugins.SousChef.Transport
     {
         bool IEqualityComparer<Table>.Equals(Table x, Table y)
         {
-            return (x.Number.Equals(y.Number) && x.Number.Equals(y.Number));
+            return x.Number.Equals(y.Number);
         }
 
         int IEqualityComparer<Table>.GetHashCode(Table obj)

@@ -511,7 +511,7 @@ namespace Get.Front.Plugins.SousChef.Transport
 
                     try
                     {
-                        PluginContext.Operations.ChangeKitchenOrderItemsProcessingStatus(kitchenOrder, new List<IKitchenOrderCookingItem> { kitchenOrderCookingItem }, kitchenOrderModifierItems, (KitchenOrderItemProcessingStatus)(0 + indexStatus));
+                        PluginContext.Operations.ChangeKitchenOrderItemsProcessingStatus(kitchenOrder, new List<IKitchenOrderCookingItem> { kitchenOrderCookingItem }, kitchenOrderModifierItems, (KitchenOrderItemProcessingStatus)indexStatus);
                         PluginContext.Log.Info($"ChangeKitchenOrderItemsProcessingStatus kitchen product {productToServe?.Product.Name} {kitchenOrderCookingItem.Id} of order #{kitchenOrder.Number}({kitchenOrder.BaseOrderId})({kitchenOrder.Id})");
                     }
                     catch (Exception ex)
@@ -551,7 +551,7 @@ namespace Get.Front.Plugins.SousChef.Transport
 
                 try
                 {
-                    PluginContext.Operations.ChangeKitchenOrderItemsProcessingStatus(kitchenOrder, new List<IKitchenOrderCookingItem> { productToServe }, kitchenOrderModifierItems, (KitchenOrderItemProcessingStatus)(0 + indexStatus));
+                    PluginContext.Operations.ChangeKitchenOrderItemsProcessingStatus(kitchenOrder, new List<IKitchenOrderCookingItem> { productToServe }, kitchenOrderModifierItems, (KitchenOrderItemProcessingStatus)indexStatus);
                     PluginContext.Log.Info($"ChangeKitchenOrderItemsProcessingStatus kitchen product {productToServeCasted?.Product.Name} {productToServe.Id} of order #{kitchenOrder.Number}({kitchenOrder.BaseOrderId})({kitchenOrder.Id})");
                 }
                 catch (Exception ex)

@@ -48,12 +48,12 @@ namespace Get.Front.Plugins.SousChef.iiko
                 throw new ArgumentNullException(nameof(order));
 
 
-            System.Collections.Generic.IReadOnlyList<Resto.Front.Api.Data.Organization.Sections.ITable> tables = order.Tables;
+            IReadOnlyList<ITable> tables = order.Tables;
             List<IProduct> products = new List<IProduct>();
 
             // A product qualifies when any menu section containing it is linked to at least one of
             // the order's tables.
-            foreach (IProduct p in operationService.GetActiveProducts().Where(p => operationService.GetIncludedInMenuSectionsByProduct(p).ToList().Exists(section => section.Tables.ToList().Exists(table => Enumerable.Contains(tables, table)))).ToList())
+            foreach (IProduct p in operationService.GetActiveProducts().Where(p => operationService.GetIncludedInMenuSectionsByProduct(p).ToList().Exists(section => section.Tables.ToList().Exists(table => tables.Contains(table)))).ToList())
             {
                 // Products with a selling restriction are left out even when their section
                 // matches.

@@ -35,7 +35,7 @@ namespace Get.Front.Plugins.SousChef.iiko
       catch (Exception ex)
             {
                 // The error banner is shown for 10 seconds.
-                PluginContext.Operations.AddErrorMessage("Ошибка при получении внешних настроек.", "SousChef", new TimeSpan?(TimeSpan.FromSeconds(10)));
+                PluginContext.Operations.AddErrorMessage("Ошибка при получении внешних настроек.", "SousChef", TimeSpan.FromSeconds(10));
                 PluginContext.Log.Error("RQUEST: " + requestUri + "\nОшибка при получении внешних настроек.\n" + ex.Message);
                 return default(T);
       }
