@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Get.Back.Plugins.SousChef.MenuItems.SousChefSettings.Models;
 using Resto.Front.Api;
 
 namespace Get.Front.Plugins.SousChef.Transport
@@ -103,7 +104,7 @@ namespace Get.Front.Plugins.SousChef.Transport
         public Guid Id { get; set; }
         public string Name { get; set; }
         public string Image { get; set; }
-        public Get.Back.Plugins.SousChef.MenuItems.SousChefSettings.Models.ColorRecord ColorsSettings { get; set; }
+        public ColorRecord ColorsSettings { get; set; }
     }
 
     /// <summary>
